@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Elsewhere.Core.AppleId;
+using Elsewhere.Core.Install;
 using Elsewhere.Core.Setup;
 
 namespace Elsewhere.App.Bridge;
@@ -209,7 +210,7 @@ public sealed class HostBridge
             ["phase"] = account.Phase switch
             {
                 AppleAccountPhase.SigningIn => "signingIn",
-                AppleAccountPhase.NeedsTwoFactor => "twoFactor",
+                AppleAccountPhase.TwoFactor => "twoFactor",
                 AppleAccountPhase.ChoosingTeam => "choosingTeam",
                 AppleAccountPhase.SignedIn => "signedIn",
                 AppleAccountPhase.Working => "working",
@@ -336,9 +337,9 @@ public sealed class HostBridge
                 return null;
 
             case "install":
-                // "stayHere" true means the install does not wait for cellular. If it is missing,
-                // the install waits.
-                InBackground("install", model.InstallAsync(waitForCellular: !Bool(p, "stayHere")));
+                // "stayHere" true means the install stays on this step rather than showing Finish. If
+                // it is missing, Finish is shown.
+                InBackground("install", model.InstallAsync(showFinish: !Bool(p, "stayHere")));
                 return null;
             case "update": InBackground("update", model.UpdateAsync()); return null;
             case "renew": InBackground("renew", model.RenewAsync(automatic: false)); return null;

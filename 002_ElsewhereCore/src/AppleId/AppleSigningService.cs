@@ -553,7 +553,7 @@ public sealed partial class AppleSigningService
                 var provisioner = new Provisioner(Portal(), _keys, _d.Clock, "com.elsewhere.ios.beta", _d.SigningLog);
                 var result = await provisioner.ProvisionAsync(
                     new ProvisionRequest(account.AppleId, udid, deviceName, _d.MachineName, account.TeamId),
-                    createDeviceIfMissing: trigger == RenewalTrigger.Manual,
+                    mayCreateCertificate: trigger == RenewalTrigger.Manual,
                     progress, ct).ConfigureAwait(false);
 
                 var profilesDir = Path.Combine(_d.SigningDir, "profiles");
@@ -581,7 +581,7 @@ public sealed partial class AppleSigningService
                 // Reloaded because the record may have changed while the install ran; a null load
                 // falls back to the copy read at the start.
                 account = _d.Accounts.Load() ?? account;
-                Record(account, udid, new PhoneSigningRecord(deviceName, result.Profile.Expires, ProfileRefreshedAt: now, LastAttemptAt: now), needsAttention: false);
+                Record(account, udid, new PhoneSigningRecord(deviceName, result.Profile.Expires, LastRenewedAt: now, LastAttemptAt: now), needsAttention: false);
                 return new RenewalOutcome(true, "Signed and installed.", result.Profile.Expires, NeedsAttention: false, PasswordNeeded: false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -841,7 +841,7 @@ public sealed partial class AppleSigningService
             // written only when the team changed.
             if (team is not null && account.TeamId != team)
                 account = account with { TeamId = team, TeamName = team };
-            Record(account, udid, new PhoneSigningRecord(deviceName, expires, ProfileRefreshedAt: now, LastAttemptAt: now, BundleId: bundleId), needsAttention: false);
+            Record(account, udid, new PhoneSigningRecord(deviceName, expires, LastRenewedAt: now, LastAttemptAt: now, BundleId: bundleId), needsAttention: false);
             return new RenewalOutcome(true, "Signed and installed.", expires, false, false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

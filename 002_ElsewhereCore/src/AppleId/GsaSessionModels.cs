@@ -79,6 +79,14 @@ public sealed record PortalAppId(string Id, string BundleId, string Name)
 /// <summary>A failure on Apple's end — credentials, locks, or refusals to issue access.</summary>
 public sealed partial class GsaException : Exception
 {
+    public GsaException(int code, string appleMessage, string round = "")
+        : base($"Apple error {code}: {appleMessage}")
+    {
+        Code = code;
+        AppleMessage = appleMessage;
+        Round = round;
+    }
+
     /// <summary>Apple's error code.</summary>
     public int Code { get; }
 
@@ -136,6 +144,12 @@ public sealed partial class GsaException : Exception
 /// <summary>Two-factor verification failed.</summary>
 public sealed class TwoFactorException : Exception
 {
+    public TwoFactorException(TwoFactorFailure kind, int status) : base(Describe(kind, status))
+    {
+        Kind = kind;
+        Status = status;
+    }
+
     public TwoFactorFailure Kind { get; }
     public int Status { get; }
 
@@ -186,6 +200,14 @@ public sealed class GsaProtocolException : Exception
 /// </remarks>
 public sealed class AppleHttpException : Exception
 {
+    public AppleHttpException(int status, string endpoint, string body)
+        : base($"Apple refused the \"{endpoint}\" step (HTTP {status}).")
+    {
+        Status = status;
+        Endpoint = endpoint;
+        Body = body;
+    }
+
     public int Status { get; }
     public string Endpoint { get; }
     public string Body { get; }

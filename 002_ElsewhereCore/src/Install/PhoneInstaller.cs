@@ -201,9 +201,9 @@ public sealed class PhoneInstaller
             AppInstalled: true,
             BundleId: bundleId,
             Version: string.IsNullOrEmpty(version) ? null : version,
-            MinimumOsVersion: null,
-            HasPairing: hasPairing,
-            HasLockdownRecord: hasLockdownRecord);
+            Build: null,
+            PairingPresent: hasPairing,
+            LockdownPresent: hasLockdownRecord);
     }
 
     /// <summary>

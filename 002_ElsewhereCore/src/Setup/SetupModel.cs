@@ -107,7 +107,7 @@ public sealed class SetupModel : IAsyncDisposable
 
     public ConnectionState Connection => SetupRules.Connection(BackendRunning, Device);
     public DeveloperModeState DeveloperMode => SetupRules.DeveloperMode(Device, SawDeveloperModeOff);
-    public bool SignedIn => _signing?.Snapshot.Phase is AppleAccountPhase.Ready or AppleAccountPhase.Signing;
+    public bool SignedIn => _signing?.Snapshot.Phase is AppleAccountPhase.SignedIn or AppleAccountPhase.Working;
     public bool AppInstalledAndPaired => Phone.InstalledAndPaired;
     /// <summary>
     /// Null builds are judged by PhoneInstaller.IsNewerBuild.
@@ -146,7 +146,7 @@ public sealed class SetupModel : IAsyncDisposable
             }
             // With no record for the connected udid, or no phone, this falls back to the most
             // recently renewed record that has an expiry.
-            return phones.Values.Where(p => p.ExpiresAt is not null).OrderByDescending(p => p.LastRenewedAt).FirstOrDefault();
+            return phones.Values.Where(p => p.ProfileExpires is not null).OrderByDescending(p => p.LastRenewedAt).FirstOrDefault();
         }
     }
 
@@ -903,7 +903,7 @@ public sealed class SetupModel : IAsyncDisposable
                 SetNote("Plug in your iPhone, unlock it, and try again — Elsewhere needs it connected to renew the app on it.", failure: true);
                 return;
             }
-            RenewalOutcome outcome = await signing.RenewAsync(device.Udid, device.Name, automatic ? RenewalTrigger.Automatic : RenewalTrigger.Manual, _lifetime.Token)
+            RenewalOutcome outcome = await signing.RenewAsync(device.Udid, device.Name, automatic ? RenewalTrigger.Scheduled : RenewalTrigger.Manual, _lifetime.Token)
                 .ConfigureAwait(false);
             _log(outcome.Renewed ? $"renewed Elsewhere on {device.Name}" : $"renewal did not finish: {outcome.Message}", null);
             // An automatic renewal never opens the Apple ID step. Only a manual one waits for
