@@ -13,7 +13,7 @@ namespace Elsewhere.Core.Install;
 public static class Plist
 {
     /// <summary>Dates in a property list count seconds from this instant.</summary>
-    internal static readonly DateTime Epoch = new(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    private static readonly DateTime Epoch = new(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
     /// <summary>
     /// The root dictionary of a property list; lists read as <see cref="IReadOnlyList{T}"/> and nested dictionaries as
