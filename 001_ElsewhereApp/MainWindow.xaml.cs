@@ -1,6 +1,7 @@
 using System.Windows;
 using Elsewhere.App.Bridge;
 using Elsewhere.Core.Setup;
+using Elsewhere.Core.Storage;
 using Microsoft.Web.WebView2.Core;
 
 namespace Elsewhere.App;
@@ -35,7 +36,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            await Web.EnsureCoreWebView2Async();
+            // WebView2 keeps its profile beside the program unless told otherwise, and the
+            // program's folder is not writable once installed.
+            await Web.EnsureCoreWebView2Async(
+                await CoreWebView2Environment.CreateAsync(null, Path.Combine(AppPaths.LocalDir, "WebView2")));
             Web.CoreWebView2.WebMessageReceived += OnWebMessage;
             Web.CoreWebView2.Navigate(new Uri(Path.Combine(AppContext.BaseDirectory, "page", "index.html")).AbsoluteUri);
         }
