@@ -35,7 +35,7 @@ public sealed class AppResigner
         {
             var unpacked = Path.Combine(stageDir, "unpacked");
             Directory.CreateDirectory(stageDir);
-            ZipFile.ExtractToDirectory(bundledIpa, unpacked, overwriteFiles: true);
+            ZipFile.ExtractToDirectory(bundledIpa, unpacked);
             var app = FindApp(unpacked);
             var profile = ProvisioningProfile.Parse(profileBytes);
             File.WriteAllBytes(Path.Combine(app, "embedded.mobileprovision"), profileBytes);
