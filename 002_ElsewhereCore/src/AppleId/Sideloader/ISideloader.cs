@@ -1,36 +1,41 @@
 namespace Elsewhere.Core.AppleId.Sideloader;
 
+/// <summary>
+/// A signing helper program that signs in to Apple and signs the app itself. The service only hands it the
+/// Apple ID, the codes the person types and the unpacked app.
+/// </summary>
 public interface ISideloader
 {
+    /// <summary>Whether the helper program is there to run.</summary>
     bool Available { get; }
+
+    /// <summary>The Apple ID the helper is signed in to, trimmed and lower-cased; null when none.</summary>
     string? SignedInEmail { get; }
+
+    /// <summary>Picks up the helper's saved session for this Apple ID; throws SideloaderException when there is none to use.</summary>
     Task ResumeAsync(string appleId, CancellationToken ct = default);
+
+    /// <summary>Signs in with the password; the reply says whether a code was sent instead.</summary>
     Task<SideloaderLogin> LoginAsync(string appleId, string password, CancellationToken ct = default);
+
+    /// <summary>Hands the helper the code for its open login.</summary>
     Task<SideloaderLogin> SubmitCodeAsync(string code, CancellationToken ct = default);
+
+    /// <summary>Asks for a new code the way the last one was sent.</summary>
     Task ResendCodeAsync(CancellationToken ct = default);
+
+    /// <summary>Signs the unpacked app for this iPhone; the reply names the folder it signed and the team.</summary>
     Task<SideloaderSigned> SignAsync(string appDir, string udid, string deviceName, CancellationToken ct = default);
+
+    /// <summary>Drops the helper's login; with <paramref name="erase"/> its saved session goes too.</summary>
     void Reset(bool erase);
 }
 
+/// <summary>
+/// A login or code reply: signed in, or a code is on its way (by text when <see cref="Sms"/>, to the number ending
+/// <see cref="PhoneEnding"/>). <see cref="LastError"/> is set when Apple refused the code just submitted.
+/// </summary>
 public sealed record SideloaderLogin(bool SignedIn, bool Sms, string? PhoneEnding, string? LastError);
 
+/// <summary>The signed app's folder and the team it was signed for, when the helper names one.</summary>
 public sealed record SideloaderSigned(string AppDir, string? TeamId);
-
-public sealed class SideloaderException(string message, string? kind = null) : Exception(message)
-{
-    public string? Kind { get; } = kind;
-    public string CustomerMessage => throw new NotImplementedException();
-}
-
-public sealed class SideloaderClient : ISideloader
-{
-    public static bool ResumeFallsBackToPassword(string? kind) => throw new NotImplementedException();
-    public bool Available => throw new NotImplementedException();
-    public string? SignedInEmail => throw new NotImplementedException();
-    public Task ResumeAsync(string appleId, CancellationToken ct = default) => throw new NotImplementedException();
-    public Task<SideloaderLogin> LoginAsync(string appleId, string password, CancellationToken ct = default) => throw new NotImplementedException();
-    public Task<SideloaderLogin> SubmitCodeAsync(string code, CancellationToken ct = default) => throw new NotImplementedException();
-    public Task ResendCodeAsync(CancellationToken ct = default) => throw new NotImplementedException();
-    public Task<SideloaderSigned> SignAsync(string appDir, string udid, string deviceName, CancellationToken ct = default) => throw new NotImplementedException();
-    public void Reset(bool erase) => throw new NotImplementedException();
-}
