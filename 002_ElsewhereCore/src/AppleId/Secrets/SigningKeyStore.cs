@@ -2,13 +2,6 @@ using System.Security.Cryptography;
 
 namespace Elsewhere.Core.AppleId.Secrets;
 
-public sealed class AppleIdPasswordStore(ISecretStore store)
-{
-    public void Save(string appleId, string password) => throw new NotImplementedException();
-    public (SecretStatus status, string password) Read(string appleId) => throw new NotImplementedException();
-    public void Delete(string appleId) => throw new NotImplementedException();
-}
-
 public sealed class SigningKeyStore(ISecretStore store, string certsDir)
 {
     public SigningIdentity? IdentityFor(byte[] certDer, string appleId) => throw new NotImplementedException();
