@@ -160,7 +160,7 @@ public sealed class SideloaderClient : ISideloader, IDisposable
         catch (ObjectDisposedException) { }
         // The pipe closed, which is the process going away: nothing still waiting will get a reply. A process
         // already replaced leaves the waiters of its successor alone.
-        if (process != _process) return;
+        if (_process is { } current && current != process) return;
         _email = null;
         foreach (var id in _pending.Keys.ToArray())
             if (_pending.TryRemove(id, out var waiter))
