@@ -1,0 +1,180 @@
+using System.Net;
+using System.Net.Sockets;
+using Elsewhere.Core.AppleId;
+using Elsewhere.Core.AppleId.Anisette;
+
+namespace Elsewhere.Tests.AppleId;
+
+/// <summary>The Apple ID step through AppleSigningService, against the Apple stand-in.</summary>
+public sealed class SignInTests : IDisposable
+{
+    private readonly AppleStandIn _apple = new();
+
+    public void Dispose() => _apple.Dispose();
+
+    private AppleSigningService Service(IAnisetteProvider? anisette = null) => new(_apple.Dependencies(anisette));
+
+    [Fact]
+    public async Task SignInWithNoCodeReachesSignedInWithTheTeamSaved()
+    {
+        var service = Service();
+        await service.SignInAsync("Ann@Example.com", "correct horse");
+
+        var s = service.Snapshot;
+        Assert.Equal(AppleAccountPhase.SignedIn, s.Phase);
+        Assert.Null(s.Error);
+        Assert.Equal("Ann Example", s.TeamName);
+        Assert.Equal("ANNTEAM001", _apple.Dependencies().Accounts.Load()!.TeamId);
+    }
+
+    [Fact]
+    public async Task DeviceCodeWrongOneStaysOnTheCodeRightOneIsAccepted()
+    {
+        var service = Service();
+        var accepted = 0;
+        service.CodeAccepted += () => accepted++;
+        await service.SignInAsync("dev@example.com", "device pass");
+        Assert.Equal(AppleAccountPhase.TwoFactor, service.Snapshot.Phase);
+        Assert.Equal(TwoFactorMethod.TrustedDevice, service.Snapshot.TwoFactorMethod);
+
+        var code = _apple.Code("dev@example.com");
+        await service.SubmitCodeAsync(code == "000000" ? "111111" : "000000");
+        Assert.Equal(AppleAccountPhase.TwoFactor, service.Snapshot.Phase);
+        Assert.Equal(new TwoFactorException(TwoFactorFailure.BadCode, 0).UserFacingMessage, service.Snapshot.Error);
+        Assert.Equal(0, accepted);
+
+        await service.SubmitCodeAsync(code[..3] + " " + code[3..]);
+        Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
+        Assert.Equal(1, accepted);
+    }
+
+    [Fact]
+    public async Task SmsNumbersAreOfferedAndACodeSentToAnotherNumberIsAccepted()
+    {
+        var service = Service();
+        var accepted = false;
+        service.CodeAccepted += () => accepted = true;
+        await service.SignInAsync("sms@example.com", "text pass");
+        var s = service.Snapshot;
+        Assert.Equal(AppleAccountPhase.TwoFactor, s.Phase);
+        Assert.Equal(["42", "77"], s.PhoneNumbers.Select(n => n.LastTwoDigits));
+
+        var first = _apple.Code("sms@example.com");
+        await service.SendSmsAsync(2);
+        Assert.Contains("ending 77", service.Snapshot.Message);
+        var second = _apple.Code("sms@example.com");
+        if (first != second)
+        {
+            // The first number's code is no good for the second number.
+            await service.SubmitCodeAsync(first);
+            Assert.Equal(AppleAccountPhase.TwoFactor, service.Snapshot.Phase);
+        }
+        await service.SubmitCodeAsync(second);
+        Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
+        Assert.True(accepted);
+    }
+
+    [Fact]
+    public async Task SeveralTeamsAskForAChoice()
+    {
+        var service = Service();
+        await service.SignInAsync("teams@example.com", "many teams");
+        Assert.Equal(AppleAccountPhase.ChoosingTeam, service.Snapshot.Phase);
+        Assert.Equal(["TEAMFREE01", "TEAMPAID01"], service.Snapshot.TeamChoices.Select(t => t.Id).Order());
+
+        await service.ChooseTeamAsync("TEAMPAID01");
+        Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
+        Assert.Equal("Tess Studio Ltd", service.Snapshot.TeamName);
+        Assert.False(service.Snapshot.TeamIsFree);
+    }
+
+    [Fact]
+    public async Task WrongPasswordGivesTheBadCredentialsMessageAndKeepsNoPassword()
+    {
+        var service = Service();
+        await service.SignInAsync("ann@example.com", "wrong horse");
+
+        var s = service.Snapshot;
+        Assert.Equal(AppleAccountPhase.SignedOut, s.Phase);
+        Assert.StartsWith("That Apple ID or password wasn't accepted. (Apple error -22406 at the complete step)", s.Error);
+        Assert.Empty(_apple.Secrets.Items);
+    }
+
+    [Theory]
+    [InlineData("ann.example.com", "correct horse", "Enter the full Apple ID, including the @.")]
+    [InlineData("ann@example.com", "", "Enter your Apple ID password.")]
+    public async Task IncompleteEntriesAreRefusedBeforeApple(string appleId, string password, string error)
+    {
+        var service = Service();
+        await service.SignInAsync(appleId, password);
+        Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
+        Assert.Equal(error, service.Snapshot.Error);
+        Assert.Empty(_apple.Secrets.Items);
+    }
+
+    [Fact]
+    public async Task SignOutForgetsTheAccountAndThePassword()
+    {
+        var service = Service();
+        await service.SignInAsync("ann@example.com", "correct horse");
+        Assert.NotEmpty(_apple.Secrets.Items);
+
+        service.SignOut();
+        Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
+        Assert.Null(_apple.Dependencies().Accounts.Load());
+        Assert.Empty(_apple.Secrets.Items);
+    }
+
+    [Fact]
+    public async Task ApplePassingACodeTrustsThisMachineUntilSignOut()
+    {
+        var service = Service();
+        await service.SignInAsync("dev@example.com", "device pass");
+        await service.SubmitCodeAsync(_apple.Code("dev@example.com"));
+        Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
+
+        // Trusted: a new sign-in from this machine needs no code.
+        var again = Service();
+        await again.SignInAsync("dev@example.com", "device pass");
+        Assert.Equal(AppleAccountPhase.SignedIn, again.Snapshot.Phase);
+
+        // Sign-out forgets the machine's identity, so Apple sees a new machine.
+        again.SignOut();
+        await again.SignInAsync("dev@example.com", "device pass");
+        Assert.Equal(AppleAccountPhase.TwoFactor, again.Snapshot.Phase);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task ASourceAppleRefusesOrThatCannotBeReachedGivesWayToTheNext(bool reachable)
+    {
+        using var other = new AppleStandIn();
+        var first = reachable ? new Uri(other.BaseUri, "/anisette") : new Uri($"http://127.0.0.1:{ClosedPort()}/anisette");
+        var router = new AnisetteRouter([first, new Uri(_apple.BaseUri, "/anisette")], _apple.Http, Path.Combine(_apple.Dir, "machine"));
+        var service = Service(router);
+
+        await service.SignInAsync("ann@example.com", "correct horse");
+        Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
+        Assert.Equal(new Uri(_apple.BaseUri, "/anisette"), router.Source);
+    }
+
+    [Fact]
+    public async Task NoReachableSourceSaysSo()
+    {
+        var router = new AnisetteRouter([new Uri($"http://127.0.0.1:{ClosedPort()}/anisette")], _apple.Http, Path.Combine(_apple.Dir, "machine"));
+        var service = Service(router);
+        await service.SignInAsync("ann@example.com", "correct horse");
+        Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
+        Assert.Equal(new AnisetteUnavailableException(null).UserFacingMessage, service.Snapshot.Error);
+    }
+
+    private static int ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
