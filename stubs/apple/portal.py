@@ -27,6 +27,7 @@ from cryptography.x509.oid import ExtendedKeyUsageOID, NameOID
 PLIST = "text/x-xml-plist"
 CERTIFICATE_LIMIT = 2  # current development certificates a team may hold
 _lock = threading.Lock()
+_cas = {}
 
 
 def handle(ctx, account, method, path, headers, body):
@@ -236,7 +237,9 @@ def _ca(ctx):
     """The root, the intermediate it signs (which issues developer certificates) and the profile signer, each as
     (certificate, key); made on first use and kept under <state>/portal/ca."""
     folder = os.path.join(ctx.state_dir, "portal", "ca")
-    made = {}
+    if folder in _cas:
+        return _cas[folder]
+    made = _cas[folder] = {}
     for name, common_name, issuer in (("root", "Elsewhere Stand-in Root CA", None),
                                       ("intermediate", "Elsewhere Stand-in Developer Relations CA", "root"),
                                       ("profiles", "Elsewhere Stand-in Provisioning Profile Signing", "intermediate")):
