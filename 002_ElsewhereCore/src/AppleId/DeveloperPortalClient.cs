@@ -97,7 +97,8 @@ public sealed class DeveloperPortalClient(HttpClient http, IAnisetteProvider ani
         request.Headers.TryAddWithoutValidation("X-Apple-App-Info", "com.apple.gs.xcode.auth");
         request.Headers.TryAddWithoutValidation("X-Apple-I-Identity-Id", session.Adsid);
         request.Headers.TryAddWithoutValidation("X-Apple-GS-Token", session.AppToken);
-        // PENDING: this machine's anisette headers, once IAnisetteProvider (issue-5a) names its member.
+        foreach (var (name, value) in await anisette.HeadersAsync(ct).ConfigureAwait(false))
+            request.Headers.TryAddWithoutValidation(name, value);
 
         using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
         var body = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);

@@ -4,13 +4,6 @@ using System.Text;
 
 namespace Elsewhere.Core.AppleId.Secrets;
 
-public sealed class AppleIdPasswordStore(ISecretStore store)
-{
-    public void Save(string appleId, string password) => throw new NotImplementedException();
-    public (SecretStatus status, string password) Read(string appleId) => throw new NotImplementedException();
-    public void Delete(string appleId) => throw new NotImplementedException();
-}
-
 /// <summary>
 /// The private keys behind this PC's development certificates. Each key is kept through the secret store under
 /// its own target; beside it, in <c>certsDir</c>, one folder per Apple ID holds each key's public half, so a
