@@ -42,11 +42,11 @@ public sealed class AppleStandIn : IDisposable
     /// request budget whose clock jumps over its waits, so pacing never holds a test up.
     /// </summary>
     public AppleSigningDependencies Dependencies(IAnisetteProvider? anisette = null,
-        Func<string, string, string, CancellationToken, Task>? install = null)
+        Func<string, string, string, CancellationToken, Task>? install = null, HttpClient? http = null)
     {
         var now = DateTimeOffset.UtcNow;
         var budget = new GsaRequestBudget(() => now, (wait, _) => { now += wait; return Task.CompletedTask; });
-        return new AppleSigningDependencies(Http, anisette ?? Anisette, Secrets,
+        return new AppleSigningDependencies(http ?? Http, anisette ?? Anisette, Secrets,
             new AppleAccountStore(Path.Combine(Dir, "account", "account.json")), Path.Combine(Dir, "signing"),
             Path.Combine(Dir, "bundled.ipa"), new AppResigner(), install ?? ((_, _, _, _) => Task.CompletedTask),
             () => DateTimeOffset.UtcNow, "TEST-PC", budget);

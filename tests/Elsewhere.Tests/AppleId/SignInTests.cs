@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Elsewhere.Core.AppleId;
 using Elsewhere.Core.AppleId.Anisette;
+using Elsewhere.Core.Install;
 
 namespace Elsewhere.Tests.AppleId;
 
@@ -167,6 +168,32 @@ public sealed class SignInTests : IDisposable
         await service.SignInAsync("ann@example.com", "correct horse");
         Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
         Assert.Equal(new AnisetteUnavailableException(null).UserFacingMessage, service.Snapshot.Error);
+    }
+
+    [Fact]
+    public async Task AWrongServerProofStopsTheSignIn()
+    {
+        using var http = new HttpClient(new WrongProof { InnerHandler = new AppleHostRedirect(_apple.BaseUri) });
+        var service = new AppleSigningService(_apple.Dependencies(http: http));
+        await service.SignInAsync("ann@example.com", "correct horse");
+        Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
+        Assert.Equal(GsaProtocolException.ServerProofMismatch().Message, service.Snapshot.Error);
+        Assert.Empty(_apple.Secrets.Items);
+    }
+
+    /// <summary>Changes one byte of the server proof (M2) in Apple's answers.</summary>
+    private sealed class WrongProof : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            if (!request.RequestUri!.AbsolutePath.EndsWith("/GsService2")) return response;
+            var answer = Plist.ReadDictionary(await response.Content.ReadAsByteArrayAsync(ct));
+            var inner = new Dictionary<string, object?>((IReadOnlyDictionary<string, object?>)answer["Response"]!);
+            if (inner.GetValueOrDefault("M2") is byte[] m2) { m2[0] ^= 1; inner["M2"] = m2; }
+            response.Content = new ByteArrayContent(PlistWriter.Write(new Dictionary<string, object?> { ["Response"] = inner }));
+            return response;
+        }
     }
 
     private static int ClosedPort()
