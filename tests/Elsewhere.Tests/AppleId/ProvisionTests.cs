@@ -51,8 +51,10 @@ public sealed class ProvisionTests : IDisposable
         var (here, _) = await ProvisionerAsync(_apple.Secrets);
         var mine = await here.ProvisionAsync(Request, mayCreateCertificate: true);
 
-        // Another PC's store sees that certificate listed, but holds no key for it: it gets its own.
-        var (elsewhere, _) = await ProvisionerAsync(new AppleStandIn.MemorySecrets());
+        // Another PC's store sees that certificate listed, but holds no key for it (only one whose certificate
+        // never appeared): it gets its own.
+        var (elsewhere, keys) = await ProvisionerAsync(new AppleStandIn.MemorySecrets());
+        keys.CreateKey(AppleId).key.Dispose();
         var theirs = await elsewhere.ProvisionAsync(Request, mayCreateCertificate: true);
         Assert.True(theirs.CreatedCertificate);
         Assert.NotEqual(mine.Identity.Fingerprint, theirs.Identity.Fingerprint);
