@@ -50,7 +50,7 @@ def handle(ctx, account, method, path, headers, body):
         if action != "listTeams.action":
             team = next((t for t in account.get("teams", []) if t["id"] == request.get("teamId")), None)
             if team is None:
-                return _reply(request, _error(1100, "Your session has expired, or the team is not yours."))
+                return _reply(request, _error(1100, "There is no team with that ID on your account."))
         return _reply(request, answer(ctx, account, team, request))
 
 
