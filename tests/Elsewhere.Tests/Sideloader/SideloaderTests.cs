@@ -1,29 +1,27 @@
+using System.IO.Compression;
 using Elsewhere.Core.AppleId;
-using Elsewhere.Core.AppleId.Secrets;
 using Elsewhere.Core.AppleId.Sideloader;
 using Elsewhere.Core.AppleId.Signing;
+using Elsewhere.Core.Setup;
+using Elsewhere.Tests.AppleId;
+using Elsewhere.Tests.Device;
 
 namespace Elsewhere.Tests.Sideloader;
 
-/// <summary>The signing helper route of AppleSigningService, over the stand-in helper in stubs/sideloader.</summary>
+/// <summary>
+/// The signing helper route of AppleSigningService over the stand-in helper (stubs/sideloader), which reads the
+/// example accounts file of the Apple stand-in.
+/// </summary>
 public sealed class SideloaderTests : IDisposable
 {
-    private const string Accounts = """
-        {"accounts": [
-          {"appleId": "ann@example.com", "password": "ann-pw", "twoFactor": "device", "phones": [],
-           "teams": [{"id": "ANNTEAM001", "name": "Ann Example", "free": true}]},
-          {"appleId": "bob@example.com", "password": "bob-pw", "twoFactor": "sms",
-           "phones": [{"id": 1, "number": "+1 (555) 010-0142"}], "teams": [{"id": "BOBTEAM001", "name": "Bob", "free": true}]}]}
-        """;
+    private const string Dev = "dev@example.com", DevPassword = "device pass";
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("sideloader-").FullName;
-    private readonly List<SideloaderClient> _clients = [];
-
-    public SideloaderTests() => File.WriteAllText(Path.Combine(_dir, "accounts.json"), Accounts);
+    private readonly string _dir = Directory.CreateTempSubdirectory("elsewhere-helper-").FullName;
+    private readonly List<SideloaderClient> _helpers = [];
 
     public void Dispose()
     {
-        foreach (var client in _clients) client.Dispose();
+        foreach (var helper in _helpers) helper.Dispose();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
@@ -43,63 +41,86 @@ public sealed class SideloaderTests : IDisposable
 
     private SideloaderClient Helper(params string[] extra)
     {
-        var client = new SideloaderClient(Path.Combine(StubProcess.Root, "stubs", "sideloader", "helper.py"),
-            ["--accounts", Path.Combine(_dir, "accounts.json"), "--state", Path.Combine(_dir, "state"), .. extra]);
-        _clients.Add(client);
-        return client;
+        var helper = new SideloaderClient(Path.Combine(StubProcess.Root, "stubs", "sideloader", "helper.py"),
+            ["--accounts", Path.Combine(StubProcess.Root, "stubs", "apple", "accounts.json"), "--state", Path.Combine(_dir, "state"), .. extra]);
+        _helpers.Add(helper);
+        return helper;
     }
 
-    private AppleSigningService Service(ISideloader helper, ISecretStore? secrets = null,
-        Func<string, string, string, CancellationToken, Task>? install = null)
-        => new(new AppleSigningDependencies(new HttpClient(), null!, secrets ?? new MemorySecrets(),
+    private AppleSigningService Service(ISideloader helper, Func<string, string, string, CancellationToken, Task>? install = null)
+        => new(new AppleSigningDependencies(new HttpClient(), null!, new AppleStandIn.MemorySecrets(),
             new AppleAccountStore(Path.Combine(_dir, "account.json")), Path.Combine(_dir, "signing"), Ipa, new AppResigner(),
             install ?? ((_, _, _, _) => Task.CompletedTask), () => DateTimeOffset.UtcNow, "PC", Sideloader: helper));
 
-    private async Task<AppleSigningService> SignedInAnnAsync(ISideloader helper, ISecretStore? secrets = null,
-        Func<string, string, string, CancellationToken, Task>? install = null)
+    private async Task<AppleSigningService> SignedInAsync(ISideloader helper, Func<string, string, string, CancellationToken, Task>? install = null)
     {
-        var service = Service(helper, secrets, install);
-        await service.SignInAsync("ann@example.com", "ann-pw");
+        var service = Service(helper, install);
+        await service.SignInAsync(Dev, DevPassword);
         Assert.Equal(AppleAccountPhase.TwoFactor, service.Snapshot.Phase);
-        await service.SubmitCodeAsync(Code("ann@example.com"));
+        await service.SubmitCodeAsync(Code(Dev));
         Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
         return service;
     }
 
     [Fact]
-    public async Task ExpiredSessionSignsInAgainOnceAndGoesOn()
+    public async Task SignInWithACodeThenAnInstallSignsThroughTheHelperAndLandsOnThePhone()
+    {
+        using var phone = SimulatedPhone.Create("--paired", "--developer-mode");
+        await using var backend = phone.Backend();
+        SetupModel? model = null;
+        var service = await SignedInAsync(Helper(), (udid, ipa, bundleId, ct) => model!.InstallSignedAppAsync(udid, ipa, bundleId, ct));
+        await using var setup = model = new SetupModel(backend, phone.Installer(), Ipa, delay: (_, ct) => Task.Delay(20, ct));
+        model.AttachSigning(service);
+        await model.StartAsync();
+
+        await model.InstallAsync();
+
+        Assert.Equal(SetupStep.Finish, model.Step);
+        var record = service.Snapshot.Phones[phone.Udid];
+        Assert.Equal("com.elsewhere.ios.beta", record.BundleId);
+        Assert.InRange(record.ProfileExpires!.Value - DateTimeOffset.UtcNow, TimeSpan.FromDays(6.9), TimeSpan.FromDays(7));
+        // What landed is the app the helper signed: its profile names this phone and the account's team.
+        using var installed = ZipFile.OpenRead(Path.Combine(phone.Dir, "apps", "com.elsewhere.ios.beta", "app.ipa"));
+        using var stream = new MemoryStream();
+        installed.GetEntry("Payload/Elsewhere.app/embedded.mobileprovision")!.Open().CopyTo(stream);
+        var profile = ProvisioningProfile.Parse(stream.ToArray());
+        Assert.True(profile.Covers(phone.Udid));
+        Assert.Equal("DEVTEAM001", profile.TeamId);
+    }
+
+    [Fact]
+    public async Task AnExpiredSessionSignsInAgainOnceAndGoesOn()
     {
         var installs = 0;
-        var service = await SignedInAnnAsync(Helper("--expire-once"), install: (_, _, _, _) => { installs++; return Task.CompletedTask; });
+        var service = await SignedInAsync(Helper("--expire-once"), (_, _, _, _) => { installs++; return Task.CompletedTask; });
 
-        var outcome = await service.RenewAsync("UDID-1", "Ann's iPhone", RenewalTrigger.Manual);
+        var outcome = await service.RenewAsync("UDID-1", "Dee's iPhone", RenewalTrigger.Manual);
 
         Assert.True(outcome.Renewed, outcome.Message);
         Assert.Equal(1, installs);
-        Assert.Equal("ANNTEAM001", service.Snapshot.TeamName);
+        Assert.Equal("DEVTEAM001", service.Snapshot.TeamName);
     }
 
     [Fact]
-    public async Task SavedSessionIsResumedWithoutThePassword()
+    public async Task ASavedSessionIsResumedWithoutThePassword()
     {
-        await SignedInAnnAsync(Helper());
+        await SignedInAsync(Helper());
 
-        // Another run of the program: a fresh helper process, and no saved password at all.
-        var service = Service(Helper());
-        var outcome = await service.RenewAsync("UDID-1", "Ann's iPhone", RenewalTrigger.Manual);
+        // The next run of the program: a fresh helper process, and no saved password at all.
+        var outcome = await Service(Helper()).RenewAsync("UDID-1", "Dee's iPhone", RenewalTrigger.Manual);
 
         Assert.True(outcome.Renewed, outcome.Message);
     }
 
     [Fact]
-    public async Task WrongCodeKeepsTheCodeScreenAndANewCodeSignsIn()
+    public async Task AWrongCodeKeepsTheCodeScreenWithItsErrorAndANewCodeSignsIn()
     {
         var service = Service(Helper());
-        await service.SignInAsync("bob@example.com", "bob-pw");
+        await service.SignInAsync("sms@example.com", "text pass");
         Assert.Equal(AppleAccountPhase.TwoFactor, service.Snapshot.Phase);
         Assert.Contains("ending in 42", service.Snapshot.Message);
 
-        var code = Code("bob@example.com");
+        var code = Code("sms@example.com");
         await service.SubmitCodeAsync((code[0] == '1' ? '2' : '1') + code[1..]);
 
         Assert.Equal(AppleAccountPhase.TwoFactor, service.Snapshot.Phase);
@@ -107,28 +128,29 @@ public sealed class SideloaderTests : IDisposable
         Assert.Contains("ending in 42", service.Snapshot.Message);
 
         await service.ResendCodeAsync();
-        await service.SubmitCodeAsync(Code("bob@example.com"));
+        Assert.NotEqual(code, Code("sms@example.com"));
+        await service.SubmitCodeAsync(Code("sms@example.com"));
         Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
     }
 
     [Fact]
-    public async Task WrongPasswordShowsTheHelpersRefusal()
+    public async Task AWrongPasswordShowsTheHelpersRefusal()
     {
         var service = Service(Helper());
-        await service.SignInAsync("ann@example.com", "not-it");
+        await service.SignInAsync(Dev, "not it");
 
         Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
         Assert.Contains("didn't accept that Apple ID or password", service.Snapshot.Error);
     }
 
     [Fact]
-    public async Task SignOutErasesTheSavedSession()
+    public async Task SigningOutErasesTheSavedSession()
     {
         var helper = Helper();
-        (await SignedInAnnAsync(helper)).SignOut();
+        (await SignedInAsync(helper)).SignOut();
 
         Assert.Null(helper.SignedInEmail);
-        var refused = await Assert.ThrowsAsync<SideloaderException>(() => helper.ResumeAsync("ann@example.com"));
+        var refused = await Assert.ThrowsAsync<SideloaderException>(() => helper.ResumeAsync(Dev));
         Assert.Equal("no_session", refused.Kind);
     }
 
@@ -139,13 +161,4 @@ public sealed class SideloaderTests : IDisposable
     [InlineData(null, false)]
     public void OnlyAMissingOrLapsedSessionFallsBackToThePassword(string? kind, bool fallsBack)
         => Assert.Equal(fallsBack, SideloaderClient.ResumeFallsBackToPassword(kind));
-
-    private sealed class MemorySecrets : ISecretStore
-    {
-        private readonly Dictionary<string, byte[]> _secrets = [];
-        public void Write(string target, byte[] secret) => _secrets[target] = secret;
-        public (SecretStatus Status, byte[] Secret) Read(string target)
-            => _secrets.TryGetValue(target, out var s) ? (SecretStatus.Found, s) : (SecretStatus.Absent, []);
-        public void Delete(string target) => _secrets.Remove(target);
-    }
 }
