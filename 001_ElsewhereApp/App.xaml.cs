@@ -24,6 +24,7 @@ public partial class App : Application
     private static readonly object LogGate = new();
 
     private SetupModel? _model;
+    private SideloaderClient? _helper;
 
     /// <summary>
     /// One timestamped line in the program's log under <see cref="AppPaths.LogDir"/>, with the
@@ -93,7 +94,7 @@ public partial class App : Application
     /// The composition root: the device backend and tools, the setup model with the bundled .ipa,
     /// Apple signing when this build has it, and the program's own updates.
     /// </summary>
-    private static (SetupModel, UpdateService) Compose(AppSettings s)
+    private (SetupModel, UpdateService) Compose(AppSettings s)
     {
         var daemon = new PythonDaemonController(s.Backend, s.BackendArguments);
         var installer = new PhoneInstaller(new InstallerPaths(s.DeviceTools, s.Backend, s.BackendArguments), new ProcessToolRunner());
@@ -107,7 +108,7 @@ public partial class App : Application
 
         if (AppleSigningHost.Enabled)
         {
-            var helper = s.SigningHelper is { } path && File.Exists(path)
+            var helper = _helper = s.SigningHelper is { } path && File.Exists(path)
                 ? new SideloaderClient(path, s.SigningHelperArguments, AppleSigningHost.SigningLog)
                 : null;
             model.AttachSigning(new AppleSigningService(new AppleSigningDependencies(
@@ -156,7 +157,7 @@ public partial class App : Application
         task.ContinueWith(t => Log(what + " failed", t.Exception!.GetBaseException()),
             CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
 
-    /// <summary>Stops the backend and gives up the single-instance claim.</summary>
+    /// <summary>Stops the backend and the signing helper and gives up the single-instance claim.</summary>
     protected override void OnExit(ExitEventArgs e)
     {
         if (_model is { } model)
@@ -166,6 +167,7 @@ public partial class App : Application
             try { model.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5)); }
             catch (Exception ex) { Log("shutdown failed", ex); }
         }
+        _helper?.Dispose();
         SingleInstance.Release();
         base.OnExit(e);
     }
