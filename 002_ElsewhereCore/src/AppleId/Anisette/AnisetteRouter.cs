@@ -66,7 +66,7 @@ public sealed class AnisetteRouter(IReadOnlyList<Uri> sources, HttpClient http, 
             headers["X-Mme-Device-Id"] = deviceId;
             headers["X-Apple-I-MD-LU"] = localUser;
             headers["X-Apple-I-SRL-NO"] = "0";
-            headers["X-Apple-I-Client-Time"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+            headers["X-Apple-I-Client-Time"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
             headers["X-Apple-I-TimeZone"] = "UTC";
             headers["X-Apple-Locale"] = "en_US";
             lock (_gate) _current = index;
