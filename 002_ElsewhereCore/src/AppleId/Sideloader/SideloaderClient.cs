@@ -149,7 +149,7 @@ public sealed class SideloaderClient : ISideloader, IDisposable
             while (await process.StandardOutput.ReadLineAsync().ConfigureAwait(false) is { } line)
             {
                 JsonElement reply;
-                try { reply = JsonDocument.Parse(line).RootElement.Clone(); }
+                try { using var doc = JsonDocument.Parse(line); reply = doc.RootElement.Clone(); }
                 catch (JsonException) { _log?.Invoke("signing helper: [unparsed] " + line); continue; }
                 if (reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("id", out var id) && id.TryGetInt64(out var n)
                     && _pending.TryRemove(n, out var waiter))
