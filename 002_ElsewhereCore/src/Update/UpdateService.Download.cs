@@ -47,7 +47,7 @@ public sealed partial class UpdateService
             return true;
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException
-                                       or UnauthorizedAccessException or TaskCanceledException)
+                                       or UnauthorizedAccessException or OperationCanceledException)
         {
             try { File.Delete(partial); } catch { }
             if (ct.IsCancellationRequested) throw;
