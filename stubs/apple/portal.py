@@ -16,7 +16,6 @@ import os
 import plistlib
 import secrets
 import threading
-import uuid
 
 from cryptography import x509
 from cryptography.hazmat.primitives import hashes, serialization
@@ -50,14 +49,12 @@ def handle(ctx, account, method, path, headers, body):
         if action != "listTeams.action":
             team = next((t for t in account.get("teams", []) if t["id"] == request.get("teamId")), None)
             if team is None:
-                return _reply(request, _error(1100, "There is no team with that ID on your account."))
-        return _reply(request, answer(ctx, account, team, request))
+                return _reply(_error(1100, "There is no team with that ID on your account."))
+        return _reply(answer(ctx, account, team, request))
 
 
-def _reply(request, fields):
+def _reply(fields):
     fields.setdefault("resultCode", 0)
-    fields.update(protocolVersion=request.get("protocolVersion", "QH65B2"), requestId=request.get("requestId", ""),
-                  responseId=str(uuid.uuid4()), userLocale="en_US", creationTimestamp=_now())
     return 200, PLIST, plistlib.dumps(fields, fmt=plistlib.FMT_XML)
 
 
@@ -73,9 +70,7 @@ def _now():
 
 def _list_teams(ctx, account, team, request):
     program = lambda t: "Xcode Free Provisioning Program" if t.get("free") else "Apple Developer Program"
-    return {"teams": [{"teamId": t["id"], "name": t["name"], "type": "Individual" if t.get("free") else "Company",
-                       "status": "active",
-                       "memberships": [{"name": program(t), "platform": "ios", "status": "active"}]}
+    return {"teams": [{"teamId": t["id"], "name": t["name"], "memberships": [{"name": program(t)}]}
                       for t in account.get("teams", [])]}
 
 
@@ -86,7 +81,7 @@ def _add_device(ctx, account, team, request):
     with _team_state(ctx, team) as state:
         if any(d["deviceNumber"].lower() == udid.lower() for d in state["devices"]):
             return _error(35, f"A device with number '{udid}' already exists on this team.")
-        device = {"deviceId": _id(), "deviceNumber": udid, "name": name, "status": "c", "deviceClass": "iphone"}
+        device = {"deviceId": _id(), "deviceNumber": udid, "name": name, "status": "c"}
         state["devices"].append(device)
     return {"device": device}
 
@@ -153,8 +148,7 @@ def _add_app_id(ctx, account, team, request):
     with _team_state(ctx, team) as state:
         if any(a["identifier"] == identifier for a in state["appIds"]):
             return _error(9401, f"An App ID with Identifier '{identifier}' is not available. Please enter a different string.")
-        app_id = {"appIdId": _id(), "identifier": identifier, "name": name, "prefix": team["id"],
-                  "appIdPlatform": "ios", "features": {}}
+        app_id = {"appIdId": _id(), "identifier": identifier, "name": name}
         state["appIds"].append(app_id)
     return {"appId": app_id}
 
@@ -166,10 +160,7 @@ def _download_profile(ctx, account, team, request):
             return _error(8300, "There is no App ID with that identifier on this team.")
         now = _now()
         expires = now + datetime.timedelta(days=7 if team.get("free") else 365)
-        profile_id = str(uuid.uuid4()).upper()
         content = {
-            "AppIDName": app_id["name"], "ApplicationIdentifierPrefix": [team["id"]], "CreationDate": now,
-            "Platform": ["iOS"], "IsXcodeManaged": True,
             "DeveloperCertificates": [base64.b64decode(c["certContent"]) for c in state["certificates"]
                                       if _parse_time(c["expirationDate"]) > now],
             "Entitlements": {"application-identifier": f"{team['id']}.{app_id['identifier']}",
@@ -177,16 +168,13 @@ def _download_profile(ctx, account, team, request):
                              "keychain-access-groups": [f"{team['id']}.*"]},
             "ExpirationDate": expires, "Name": f"iOS Team Provisioning Profile: {app_id['identifier']}",
             "ProvisionedDevices": [d["deviceNumber"] for d in state["devices"] if d["status"] != "p"],
-            "TeamIdentifier": [team["id"]], "TeamName": team["name"], "TimeToLive": (expires - now).days,
-            "UUID": profile_id, "Version": 1}
+            "TeamIdentifier": [team["id"]], "TeamName": team["name"]}
     signer_cert, signer_key = _ca(ctx)["profiles"]
     signed = (pkcs7.PKCS7SignatureBuilder().set_data(plistlib.dumps(content, fmt=plistlib.FMT_XML))
               .add_signer(signer_cert, signer_key, hashes.SHA256())
               .add_certificate(_ca(ctx)["intermediate"][0])
               .sign(serialization.Encoding.DER, [pkcs7.PKCS7Options.Binary]))
-    return {"provisioningProfile": {"provisioningProfileId": _id(), "UUID": profile_id, "name": content["Name"],
-                                    "status": "Active", "type": "iOS Development", "distributionMethod": "limited",
-                                    "dateExpire": expires, "encodedProfile": signed}}
+    return {"provisioningProfile": {"encodedProfile": signed}}
 
 
 _ACTIONS = {"listTeams.action": _list_teams, "addDevice.action": _add_device, "listDevices.action": _list_devices,

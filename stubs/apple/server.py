@@ -28,7 +28,6 @@ N = int(
 G = 2
 WIDTH = 256
 ITERATIONS = 1000
-APP = "com.apple.gs.xcode.auth"
 BAD_PASSWORD = (-22406, "Your Apple ID or password was entered incorrectly.")
 BAD_CODE = (-21669, "Incorrect verification code.")
 BAD_MACHINE = (-36607, "Unable to sign you in to your Apple ID. Try again later.")
@@ -88,8 +87,6 @@ class State:
         return {
             "X-Apple-I-MD-M": self.saved["machine"],
             "X-Apple-I-MD": base64.b64encode(md).decode(),
-            "X-Apple-I-MD-RINFO": "17106176",
-            "X-Mme-Client-Info": "<PC> <Windows;10.0;19045> <com.apple.AuthKit/1 (com.apple.dt.Xcode/3594.4.19)>",
         }
 
     def machine_ok(self, cpd):

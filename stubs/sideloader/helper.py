@@ -10,7 +10,7 @@ iPhone and the account's team into the app folder. --expire-once ends the sessio
 
     stubs/sideloader/helper.py --accounts FILE --state DIR [--expire-once]
 """
-import argparse, datetime, json, os, platform, plistlib, secrets, sys, uuid
+import argparse, datetime, json, os, platform, plistlib, secrets, sys
 from cryptography import x509
 from cryptography.hazmat.primitives import hashes, serialization
 from cryptography.hazmat.primitives.asymmetric import rsa
@@ -68,8 +68,6 @@ class Helper:
         if a.get("twoFactor", "none") == "none" or os.path.exists(self.session_file(email)):
             return self.signed_in(email)
         sms = a["twoFactor"] == "sms"
-        if sms and not a.get("phones"):
-            raise Refusal("no_trusted_phone", "This Apple ID has no trusted phone number.")
         digits = [c for c in a["phones"][0]["number"] if c.isdigit()] if sms else []
         self.pending = {"email": email, "sms": sms, "ending": "".join(digits[-2:]) or None}
         return self.send_code()
@@ -151,10 +149,8 @@ class Helper:
         _, developer = self.key_and_cert(self.email, "Development: " + self.email, ca)
         now = datetime.datetime.now(datetime.timezone.utc).replace(microsecond=0, tzinfo=None)
         profile = {
-            "AppIDName": bundle, "ApplicationIdentifierPrefix": [team["id"]], "CreationDate": now,
             "ExpirationDate": now + datetime.timedelta(days=7), "Name": bundle + " for " + device_name,
             "ProvisionedDevices": [udid], "TeamIdentifier": [team["id"]], "TeamName": team["name"],
-            "UUID": str(uuid.uuid4()), "Version": 1,
             "DeveloperCertificates": [developer.public_bytes(serialization.Encoding.DER)],
             "Entitlements": {"application-identifier": team["id"] + "." + bundle,
                              "com.apple.developer.team-identifier": team["id"], "get-task-allow": True,
