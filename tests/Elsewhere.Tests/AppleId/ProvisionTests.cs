@@ -69,7 +69,7 @@ public sealed class ProvisionTests : IDisposable
     }
 
     [Fact]
-    public async Task SignOutForgetsTheKeys()
+    public async Task SignOutForgetsTheAccountThePasswordAndTheKeys()
     {
         var service = new AppleSigningService(_apple.Dependencies());
         await service.SignInAsync(AppleId, "correct horse");
@@ -79,6 +79,8 @@ public sealed class ProvisionTests : IDisposable
 
         service.SignOut();
 
+        Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
+        Assert.Null(_apple.Dependencies().Accounts.Load());
         Assert.Null(keys.IdentityFor(result.Identity.Certificate.RawData, AppleId));
         Assert.Empty(_apple.Secrets.Items);
     }

@@ -29,7 +29,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task DeviceCodeWrongOneStaysOnTheCodeRightOneIsAccepted()
+    public async Task DeviceCodeWrongOneStaysOnTheCodeRightOneIsAcceptedAndTrustsThisMachineUntilSignOut()
     {
         var service = Service();
         var accepted = 0;
@@ -47,6 +47,16 @@ public sealed class SignInTests : IDisposable
         await service.SubmitCodeAsync(code[..3] + " " + code[3..]);
         Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
         Assert.Equal(1, accepted);
+
+        // Trusted: a new sign-in from this machine needs no code.
+        var again = Service();
+        await again.SignInAsync("dev@example.com", "device pass");
+        Assert.Equal(AppleAccountPhase.SignedIn, again.Snapshot.Phase);
+
+        // Sign-out forgets the machine's identity, so Apple sees a new machine.
+        again.SignOut();
+        await again.SignInAsync("dev@example.com", "device pass");
+        Assert.Equal(AppleAccountPhase.TwoFactor, again.Snapshot.Phase);
     }
 
     [Fact]
@@ -111,38 +121,6 @@ public sealed class SignInTests : IDisposable
         Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
         Assert.Equal(error, service.Snapshot.Error);
         Assert.Empty(_apple.Secrets.Items);
-    }
-
-    [Fact]
-    public async Task SignOutForgetsTheAccountAndThePassword()
-    {
-        var service = Service();
-        await service.SignInAsync("ann@example.com", "correct horse");
-        Assert.NotEmpty(_apple.Secrets.Items);
-
-        service.SignOut();
-        Assert.Equal(AppleAccountPhase.SignedOut, service.Snapshot.Phase);
-        Assert.Null(_apple.Dependencies().Accounts.Load());
-        Assert.Empty(_apple.Secrets.Items);
-    }
-
-    [Fact]
-    public async Task ApplePassingACodeTrustsThisMachineUntilSignOut()
-    {
-        var service = Service();
-        await service.SignInAsync("dev@example.com", "device pass");
-        await service.SubmitCodeAsync(_apple.Code("dev@example.com"));
-        Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
-
-        // Trusted: a new sign-in from this machine needs no code.
-        var again = Service();
-        await again.SignInAsync("dev@example.com", "device pass");
-        Assert.Equal(AppleAccountPhase.SignedIn, again.Snapshot.Phase);
-
-        // Sign-out forgets the machine's identity, so Apple sees a new machine.
-        again.SignOut();
-        await again.SignInAsync("dev@example.com", "device pass");
-        Assert.Equal(AppleAccountPhase.TwoFactor, again.Snapshot.Phase);
     }
 
     [Theory]

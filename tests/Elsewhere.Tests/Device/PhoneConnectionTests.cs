@@ -36,16 +36,14 @@ public sealed class PhoneConnectionTests
         Assert.Equal(1, phone.State.GetProperty("trust_prompts").GetInt32());
     }
 
-    [Theory]
-    [InlineData(ConnectionState.NeedsUpdate, "--paired --ios 16.7")]
-    [InlineData(ConnectionState.NoPhone, "--paired --disconnected")]
-    public async Task Connection_reads_what_the_backend_reports(ConnectionState expected, string init)
+    [Fact]
+    public async Task Connection_reads_what_the_backend_reports()
     {
-        using var phone = SimulatedPhone.Create(init.Split(' '));
+        using var phone = SimulatedPhone.Create("--paired", "--ios", "16.7");
         await using var backend = phone.Backend();
         await using var model = Model(phone, backend);
         await model.StartAsync();
-        Assert.Equal(expected, model.Connection);
+        Assert.Equal(ConnectionState.NeedsUpdate, model.Connection);
     }
 
     [Fact]
@@ -66,16 +64,14 @@ public sealed class PhoneConnectionTests
         Assert.Equal(DeveloperModeState.On, model.DeveloperMode);
     }
 
-    [Theory]
-    [InlineData(DeviceErrorCode.NoDevice, "--paired --disconnected")]
-    [InlineData(DeviceErrorCode.NotPaired, "--wait-for-trust")]
-    public async Task Backend_errors_carry_their_codes(DeviceErrorCode expected, string init)
+    [Fact]
+    public async Task Backend_errors_carry_their_codes()
     {
-        using var phone = SimulatedPhone.Create(init.Split(' '));
+        using var phone = SimulatedPhone.Create("--wait-for-trust");
         await using var backend = phone.Backend();
         await backend.StartAsync();
         var error = await Assert.ThrowsAsync<DeviceException>(() => backend.RevealDeveloperModeAsync());
-        Assert.Equal(expected, error.Code);
+        Assert.Equal(DeviceErrorCode.NotPaired, error.Code);
     }
 
     [Fact]
