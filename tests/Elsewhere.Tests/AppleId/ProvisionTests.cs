@@ -24,7 +24,7 @@ public sealed class ProvisionTests : IDisposable
     }
 
     [Fact]
-    public async Task ProvisioningRegistersThePhoneAndGetsACertificateAndAProfileCoveringIt()
+    public async Task Provisioning_registers_the_phone_and_gets_a_certificate_and_a_profile_covering_it()
     {
         var (provisioner, keys) = await ProvisionerAsync(_apple.Secrets);
         var first = await provisioner.ProvisionAsync(Request, mayCreateCertificate: true);
@@ -46,7 +46,7 @@ public sealed class ProvisionTests : IDisposable
     }
 
     [Fact]
-    public async Task ACertificateMadeElsewhereIsNotReusedAndTheLimitGivesItsMessage()
+    public async Task A_certificate_made_elsewhere_is_not_reused_and_the_limit_gives_its_message()
     {
         var (here, _) = await ProvisionerAsync(_apple.Secrets);
         var mine = await here.ProvisionAsync(Request, mayCreateCertificate: true);
@@ -69,7 +69,7 @@ public sealed class ProvisionTests : IDisposable
     }
 
     [Fact]
-    public async Task SignOutForgetsTheAccountThePasswordAndTheKeys()
+    public async Task Sign_out_forgets_the_account_the_password_and_the_keys()
     {
         var service = new AppleSigningService(_apple.Dependencies());
         await service.SignInAsync(AppleId, "correct horse");

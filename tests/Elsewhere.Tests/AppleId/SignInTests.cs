@@ -16,7 +16,7 @@ public sealed class SignInTests : IDisposable
     private AppleSigningService Service(IAnisetteProvider? anisette = null) => new(_apple.Dependencies(anisette));
 
     [Fact]
-    public async Task SignInWithNoCodeReachesSignedInWithTheTeamSaved()
+    public async Task Sign_in_with_no_code_reaches_signed_in_with_the_team_saved()
     {
         var service = Service();
         await service.SignInAsync("Ann@Example.com", "correct horse");
@@ -29,7 +29,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task DeviceCodeWrongOneStaysOnTheCodeRightOneIsAcceptedAndTrustsThisMachineUntilSignOut()
+    public async Task Device_code_wrong_one_stays_on_the_code_right_one_is_accepted_and_trusts_this_machine_until_sign_out()
     {
         var service = Service();
         var accepted = 0;
@@ -60,7 +60,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task SmsNumbersAreOfferedAndACodeSentToAnotherNumberIsAccepted()
+    public async Task SMS_numbers_are_offered_and_a_code_sent_to_another_number_is_accepted()
     {
         var service = Service();
         var accepted = false;
@@ -86,7 +86,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task SeveralTeamsAskForAChoice()
+    public async Task Several_teams_ask_for_a_choice()
     {
         var service = Service();
         await service.SignInAsync("teams@example.com", "many teams");
@@ -100,7 +100,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task WrongPasswordGivesTheBadCredentialsMessageAndKeepsNoPassword()
+    public async Task Wrong_password_gives_the_bad_credentials_message_and_keeps_no_password()
     {
         var service = Service();
         await service.SignInAsync("ann@example.com", "wrong horse");
@@ -114,7 +114,7 @@ public sealed class SignInTests : IDisposable
     [Theory]
     [InlineData("ann.example.com", "correct horse", "Enter the full Apple ID, including the @.")]
     [InlineData("ann@example.com", "", "Enter your Apple ID password.")]
-    public async Task IncompleteEntriesAreRefusedBeforeApple(string appleId, string password, string error)
+    public async Task Incomplete_entries_are_refused_before_Apple(string appleId, string password, string error)
     {
         var service = Service();
         await service.SignInAsync(appleId, password);
@@ -126,7 +126,7 @@ public sealed class SignInTests : IDisposable
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task ASourceAppleRefusesOrThatCannotBeReachedGivesWayToTheNext(bool reachable)
+    public async Task A_source_Apple_refuses_or_that_cannot_be_reached_gives_way_to_the_next(bool reachable)
     {
         using var other = new AppleStandIn();
         var first = reachable ? new Uri(other.BaseUri, "/anisette") : new Uri($"http://127.0.0.1:{ClosedPort()}/anisette");
@@ -139,7 +139,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task NoReachableSourceSaysSo()
+    public async Task No_reachable_source_says_so()
     {
         var router = new AnisetteRouter([new Uri($"http://127.0.0.1:{ClosedPort()}/anisette")], _apple.Http, Path.Combine(_apple.Dir, "machine"));
         var service = Service(router);
@@ -149,7 +149,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task AWrongServerProofStopsTheSignIn()
+    public async Task A_wrong_server_proof_stops_the_sign_in()
     {
         using var http = new HttpClient(new WrongProof { InnerHandler = new AppleHostRedirect(_apple.BaseUri) });
         var service = new AppleSigningService(_apple.Dependencies(http: http));

@@ -63,7 +63,7 @@ public sealed class SideloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task SignInWithACodeThenAnInstallSignsThroughTheHelperAndLandsOnThePhone()
+    public async Task Sign_in_with_a_code_then_an_install_signs_through_the_helper_and_lands_on_the_phone()
     {
         using var phone = SimulatedPhone.Create("--paired", "--developer-mode");
         await using var backend = phone.Backend();
@@ -89,7 +89,7 @@ public sealed class SideloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task AnExpiredSessionSignsInAgainOnceAndGoesOn()
+    public async Task An_expired_session_signs_in_again_once_and_goes_on()
     {
         var installs = 0;
         var service = await SignedInAsync(Helper("--expire-once"), (_, _, _, _) => { installs++; return Task.CompletedTask; });
@@ -102,7 +102,7 @@ public sealed class SideloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task ASavedSessionIsResumedWithoutThePassword()
+    public async Task A_saved_session_is_resumed_without_the_password()
     {
         await SignedInAsync(Helper());
 
@@ -113,7 +113,7 @@ public sealed class SideloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task AWrongCodeKeepsTheCodeScreenWithItsErrorAndANewCodeSignsIn()
+    public async Task A_wrong_code_keeps_the_code_screen_with_its_error_and_a_new_code_signs_in()
     {
         var service = Service(Helper());
         await service.SignInAsync("sms@example.com", "text pass");
@@ -134,7 +134,7 @@ public sealed class SideloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task AWrongPasswordShowsTheHelpersRefusal()
+    public async Task A_wrong_password_shows_the_helpers_refusal()
     {
         var service = Service(Helper());
         await service.SignInAsync(Dev, "not it");
@@ -144,7 +144,7 @@ public sealed class SideloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task SigningOutErasesTheSavedSession()
+    public async Task Signing_out_erases_the_saved_session()
     {
         var helper = Helper();
         (await SignedInAsync(helper)).SignOut();
@@ -159,6 +159,6 @@ public sealed class SideloaderTests : IDisposable
     [InlineData("session_expired", true)]
     [InlineData("bad_credentials", false)]
     [InlineData(null, false)]
-    public void OnlyAMissingOrLapsedSessionFallsBackToThePassword(string? kind, bool fallsBack)
+    public void Only_a_missing_or_lapsed_session_falls_back_to_the_password(string? kind, bool fallsBack)
         => Assert.Equal(fallsBack, SideloaderClient.ResumeFallsBackToPassword(kind));
 }

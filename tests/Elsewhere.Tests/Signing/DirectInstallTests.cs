@@ -10,7 +10,7 @@ namespace Elsewhere.Tests.Signing;
 public sealed class DirectInstallTests
 {
     [Fact]
-    public async Task AnInstallSignsTheBundledAppForThePhoneAndItLandsThere()
+    public async Task An_install_signs_the_bundled_app_for_the_phone_and_it_lands_there()
     {
         using var apple = new AppleStandIn();
         using (StubProcess.Start("ipa/make_ipa.py", Path.Combine(apple.Dir, "bundled.ipa"))) { }
