@@ -25,8 +25,10 @@ public sealed class StubProcess : IDisposable
         psi.ArgumentList.Add(Path.Combine(Root, "stubs", script));
         foreach (var argument in arguments) psi.ArgumentList.Add(argument);
         var process = Process.Start(psi)!;
-        var first = process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).GetAwaiter().GetResult()
-                    ?? throw new InvalidOperationException(script + " ended before it printed anything");
+        string? first = null;
+        try { first = process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).GetAwaiter().GetResult(); }
+        finally { if (first is null) new StubProcess(process, "").Dispose(); } // not left running when it fails to start
+        if (first is null) throw new InvalidOperationException(script + " ended before it printed anything");
         // Drained so the stand-in never blocks on a full pipe.
         _ = process.StandardOutput.ReadToEndAsync();
         return new StubProcess(process, first);

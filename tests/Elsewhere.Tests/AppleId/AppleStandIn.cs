@@ -6,28 +6,25 @@ using Elsewhere.Core.AppleId.Signing;
 namespace Elsewhere.Tests.AppleId;
 
 /// <summary>
-/// The Apple stand-in (stubs/apple/server.py) started for one test, with a copy of the example accounts
+/// The Apple stand-in (stubs/apple/server.py) started for one test, with the example accounts
 /// file and its own state folder, and the AppleSigningDependencies the program would build against it.
 /// </summary>
 public sealed class AppleStandIn : IDisposable
 {
     private readonly StubProcess _server;
 
-    public AppleStandIn(string? accountsJson = null)
+    public AppleStandIn()
     {
         Dir = Directory.CreateTempSubdirectory("elsewhere-apple-").FullName;
-        AccountsFile = Path.Combine(Dir, "accounts.json");
-        if (accountsJson is null) File.Copy(Path.Combine(StubProcess.Root, "stubs", "apple", "accounts.json"), AccountsFile);
-        else File.WriteAllText(AccountsFile, accountsJson);
         StateDir = Path.Combine(Dir, "state");
-        _server = StubProcess.Start(Path.Combine("apple", "server.py"), "--accounts", AccountsFile, "--state", StateDir, "--port", "0");
+        _server = StubProcess.Start(Path.Combine("apple", "server.py"), "--accounts",
+            Path.Combine(StubProcess.Root, "stubs", "apple", "accounts.json"), "--state", StateDir, "--port", "0");
         BaseUri = new Uri("http://127.0.0.1:" + _server.FirstLine.Split(' ')[1]);
         Http = new HttpClient(new AppleHostRedirect(BaseUri)) { Timeout = TimeSpan.FromSeconds(60) };
         Anisette = new AnisetteRouter([new Uri(BaseUri, "/anisette")], Http, Path.Combine(Dir, "anisette"));
     }
 
     public string Dir { get; }
-    public string AccountsFile { get; }
     public string StateDir { get; }
     public Uri BaseUri { get; }
     public HttpClient Http { get; }
