@@ -344,6 +344,7 @@ def main():
     server = ThreadingHTTPServer(("127.0.0.1", args.port), None)
     ctx = types.SimpleNamespace(state_dir=args.state, base_url="http://127.0.0.1:%d" % server.server_address[1])
     server.RequestHandlerClass = make_handler(st, GsaService(st), ctx)
+    load_portal()._ca(ctx)  # made now, so <state>/portal/ca/root.cer can be trusted before the first install
     print("PORT %d" % server.server_address[1], flush=True)
     server.serve_forever()
 

@@ -125,12 +125,15 @@ public sealed partial class AppleSigningService
         // Read in finally, after the semaphore is released, so PasswordEntered handlers can start
         // their own operations.
         var signedIn = false;
+        var previous = (Status: SecretStatus.Absent, Password: string.Empty);
         await _busy.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             Set(AppleAccountPhase.SigningIn, "Signing in to Apple…", appleId);
             // Saved before Apple is contacted, so a later code round can read it back.
-            // AbandonSignIn removes it again when the account was not already set up.
+            // AbandonSignIn removes it again when the account was not already set up, and puts back
+            // the one saved before when it was.
+            previous = _passwords.Read(appleId);
             _passwords.Save(appleId, password);
             await LogEnvironmentOnceAsync().ConfigureAwait(false);
             Trace("sign-in: starting for " + SigningDiagnostics.Masked(appleId) +
@@ -167,7 +170,7 @@ public sealed partial class AppleSigningService
         catch (Exception ex)
         {
             Trace("sign-in: FAILED — " + DescribeForLog(ex));
-            AbandonSignIn(appleId, Report("Apple ID sign-in failed", ex));
+            AbandonSignIn(appleId, Report("Apple ID sign-in failed", ex), previous);
         }
         finally
         {
@@ -330,7 +333,7 @@ public sealed partial class AppleSigningService
         }
     }
 
-    private void AbandonSignIn(string appleId, string error)
+    private void AbandonSignIn(string appleId, string error, (SecretStatus Status, string Password)? previous = null)
     {
         var existing = _d.Accounts.Load();
         var sameAccount = existing is not null && string.Equals(existing.AppleId, appleId, StringComparison.OrdinalIgnoreCase);
@@ -344,6 +347,8 @@ public sealed partial class AppleSigningService
             _passwords.Delete(appleId);
             if (sameAccount) _d.Accounts.Clear();
         }
+        else if (previous is { Status: SecretStatus.Found } kept)
+            _passwords.Save(appleId, kept.Password);
         _session = null;
         lock (_sync)
         {
@@ -467,7 +472,7 @@ public sealed partial class AppleSigningService
             else
                 await gsa.RequestDeviceCodeAsync(context, ct).ConfigureAwait(false);
             Trace("sign-in: asked Apple for a new code");
-            Set(AppleAccountPhase.TwoFactor, context.Method == TwoFactorMethod.Sms
+            Set(AppleAccountPhase.TwoFactor, context.Method == TwoFactorMethod.Sms && phoneId is not null
                 ? SmsHint(_numbers.FirstOrDefault(n => n.Id == phoneId)) : DeviceHint);
         }
         catch (OperationCanceledException)

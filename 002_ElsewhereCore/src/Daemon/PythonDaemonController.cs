@@ -249,14 +249,15 @@ public sealed class PythonDaemonController : IDaemonController, IAsyncDisposable
         // await would run inside Dispatch and hold up reading every later reply.
         var waiter = new TaskCompletionSource<DaemonMessage.Response>(
             TaskCreationOptions.RunContinuationsAsynchronously);
-        // The waiter is registered before the request is written, so a reply that comes back at
-        // once still finds it.
-        _pending[id] = waiter;
 
         var line = DaemonWireFormat.Request(id, command, args);
 
         // One writer at a time, so lines from concurrent calls cannot interleave on stdin.
         await _writeGate.WaitAsync(ct).ConfigureAwait(false);
+        // The waiter is registered once the gate is held (a call cancelled while waiting for it
+        // leaves nothing behind) and before the request is written, so a reply that comes back at
+        // once still finds it.
+        _pending[id] = waiter;
         try
         {
             await process.StandardInput.WriteLineAsync(line.AsMemory(), ct).ConfigureAwait(false);
@@ -267,6 +268,8 @@ public sealed class PythonDaemonController : IDaemonController, IAsyncDisposable
             // The waiter is removed here because no reply can come for a request that never went
             // out.
             _pending.TryRemove(id, out _);
+            // A write the caller cancelled is a cancellation, not a lost backend.
+            if (ex is OperationCanceledException) throw;
             throw new DeviceException(
                 DeviceErrorCode.BackendExited,
                 $"Could not reach the device backend: {ex.Message}", StderrTail);

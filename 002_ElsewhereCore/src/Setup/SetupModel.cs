@@ -139,13 +139,11 @@ public sealed class SetupModel : IAsyncDisposable
                 return null;
             }
             IReadOnlyDictionary<string, PhoneSigningRecord> phones = _signing.Snapshot.Phones;
-            if (Device?.Udid is { } udid &&
-                phones.FirstOrDefault(p => string.Equals(p.Key, udid, StringComparison.OrdinalIgnoreCase)) is { Value: { } known })
+            if (Device?.Udid is { } udid)
             {
-                return known;
+                return phones.FirstOrDefault(p => string.Equals(p.Key, udid, StringComparison.OrdinalIgnoreCase)).Value;
             }
-            // With no record for the connected udid, or no phone, this falls back to the most
-            // recently renewed record that has an expiry.
+            // With no phone, this falls back to the most recently renewed record that has an expiry.
             return phones.Values.Where(p => p.ProfileExpires is not null).OrderByDescending(p => p.LastRenewedAt).FirstOrDefault();
         }
     }
@@ -303,6 +301,14 @@ public sealed class SetupModel : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await ShutdownAsync().ConfigureAwait(false);
+        // The signing and update services outlive this model, so their events must not reach it.
+        if (_signing is { } signing)
+        {
+            signing.Changed -= OnSigningChanged;
+            signing.CodeAccepted -= OnCodeAccepted;
+            signing.PasswordEntered -= OnCodeAccepted;
+        }
+        if (_updates is { } updates) updates.Changed -= Notify;
         _lifetime.Dispose();
     }
 
@@ -541,7 +547,7 @@ public sealed class SetupModel : IAsyncDisposable
             // same bundle the installer found.
             if (status.AppInstalled && app is not null && app.BundleId == status.BundleId)
             {
-                status = status with { Version = app.Version ?? status.Version, Build = app.Build };
+                status = status with { Version = app.Version ?? status.Version, Build = app.Build ?? status.Build };
             }
 
             lock (_gate)
@@ -714,6 +720,12 @@ public sealed class SetupModel : IAsyncDisposable
 
         lock (_gate)
         {
+            // Checked again where it is set, so two starts that both passed the check above cannot
+            // both run.
+            if (Installing || Renewing)
+            {
+                return;
+            }
             Installing = true;
             Stage = InstallStage.Sign;
             Detail = "Signing in to Apple…";

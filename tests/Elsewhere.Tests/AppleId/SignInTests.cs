@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Elsewhere.Core.AppleId;
 using Elsewhere.Core.AppleId.Anisette;
+using Elsewhere.Core.AppleId.Secrets;
 using Elsewhere.Core.Install;
 
 namespace Elsewhere.Tests.AppleId;
@@ -100,7 +101,7 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public async Task Wrong_password_gives_the_bad_credentials_message_and_keeps_no_password()
+    public async Task Wrong_password_gives_the_bad_credentials_message_and_keeps_no_password_but_the_one_that_worked()
     {
         var service = Service();
         await service.SignInAsync("ann@example.com", "wrong horse");
@@ -109,6 +110,12 @@ public sealed class SignInTests : IDisposable
         Assert.Equal(AppleAccountPhase.SignedOut, s.Phase);
         Assert.StartsWith("That Apple ID or password wasn't accepted. (Apple error -22406 at the complete step)", s.Error);
         Assert.Empty(_apple.Secrets.Items);
+
+        // An account already set up keeps the password Apple accepted.
+        await service.SignInAsync("ann@example.com", "correct horse");
+        await service.SignInAsync("ann@example.com", "wrong horse");
+        Assert.Equal(AppleAccountPhase.SignedIn, service.Snapshot.Phase);
+        Assert.Equal("correct horse", new AppleIdPasswordStore(_apple.Secrets).Read("ann@example.com").password);
     }
 
     [Theory]

@@ -16,6 +16,7 @@ public sealed class AppResignerTests : IDisposable
     private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
     private readonly string _dir = Directory.CreateTempSubdirectory("resign-").FullName;
     private readonly HttpListener _issuers = new();
+    private TrustedRoot? _trusted;
     private readonly string _ipa;
 
     public AppResignerTests()
@@ -27,6 +28,7 @@ public sealed class AppResignerTests : IDisposable
     public void Dispose()
     {
         if (_issuers.IsListening) _issuers.Close();
+        _trusted?.Dispose();
         Directory.Delete(_dir, recursive: true);
     }
 
@@ -48,24 +50,27 @@ public sealed class AppResignerTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true, "profile covers this device UDID")]
-    [InlineData(false, "leaf cert chains to the embedded WWDR intermediate")]
-    public async Task Signed_app_that_fails_a_check_is_refused_naming_it(bool issuerFindable, string failed)
+    [InlineData(true, true, "profile covers this device UDID")]
+    [InlineData(false, true, "leaf cert chains to the embedded WWDR intermediate")]
+    [InlineData(true, false, "leaf cert chains to the embedded WWDR intermediate")]
+    public async Task Signed_app_that_fails_a_check_is_refused_naming_it(bool issuerFindable, bool rootTrusted, string failed)
     {
-        var leaf = Identity(issuerFindable);
-        var profile = Profile(leaf, getTaskAllow: true, issuerFindable ? "00008101-0000000000000001" : Udid);
+        var leaf = Identity(issuerFindable, rootTrusted);
+        var profile = Profile(leaf, getTaskAllow: true, issuerFindable && rootTrusted ? "00008101-0000000000000001" : Udid);
         var ex = await Assert.ThrowsAsync<InvalidDataException>(() => new AppResigner().ResignAsync(_ipa, Path.Combine(_dir, "stage"),
             profile, new SigningIdentity(leaf), Udid, Now, requireAppleChain: true, CancellationToken.None, BundleId));
         Assert.EndsWith(": " + failed, ex.Message);
     }
 
     // Root -> intermediate -> leaf with its private key. The leaf names where its issuer is published (served here over
-    // http on 127.0.0.1), or nothing, when the issuer should not be findable.
-    private X509Certificate2 Identity(bool issuerFindable)
+    // http on 127.0.0.1), or nothing, when the issuer should not be findable. The root is trusted, as Apple's is, unless
+    // the test says otherwise.
+    private X509Certificate2 Identity(bool issuerFindable, bool rootTrusted = true)
     {
         var name = Guid.NewGuid().ToString("N");
         using var rootKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var root = Ca(new CertificateRequest($"CN=Test Root {name}", rootKey, HashAlgorithmName.SHA256)).CreateSelfSigned(Now.AddDays(-1), Now.AddYears(5));
+        if (rootTrusted) _trusted = new TrustedRoot(root.RawData);
         using var midKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var mid = Ca(new CertificateRequest($"CN=Test Intermediate {name}", midKey, HashAlgorithmName.SHA256))
             .Create(root, Now.AddDays(-1), Now.AddYears(2), [1]).CopyWithPrivateKey(midKey);

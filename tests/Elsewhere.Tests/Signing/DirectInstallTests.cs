@@ -13,6 +13,7 @@ public sealed class DirectInstallTests
     public async Task An_install_signs_the_bundled_app_for_the_phone_and_it_lands_there()
     {
         using var apple = new AppleStandIn();
+        using var root = new TrustedRoot(File.ReadAllBytes(Path.Combine(apple.StateDir, "portal", "ca", "root.cer")));
         using (StubProcess.Start("ipa/make_ipa.py", Path.Combine(apple.Dir, "bundled.ipa"))) { }
         using var phone = SimulatedPhone.Create("--paired", "--developer-mode");
         await using var backend = phone.Backend();

@@ -183,9 +183,10 @@ public sealed class SideloaderClient : ISideloader, IDisposable
         var process = Start();
         var id = Interlocked.Increment(ref _nextId);
         var waiter = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _pending[id] = waiter;
 
         await _writeGate.WaitAsync(ct).ConfigureAwait(false);
+        // Registered once the gate is held, so a call cancelled while waiting for it leaves no waiter behind.
+        _pending[id] = waiter;
         try
         {
             await process.StandardInput.WriteLineAsync(DaemonWireFormat.Request(id, command, args).AsMemory(), ct).ConfigureAwait(false);

@@ -30,7 +30,8 @@ public static class SignatureVerifier
 		}
 		catch (Exception ex) when (ex is FormatException or InvalidDataException or IOException
 			or KeyNotFoundException or ArgumentException or CryptographicException
-			or AsnContentException or IndexOutOfRangeException or InvalidOperationException)
+			or AsnContentException or IndexOutOfRangeException or InvalidOperationException
+			or InvalidCastException)
 		{
 			// A malformed archive gives one failed check in place of an exception, after any
 			// checks that already ran.
@@ -142,6 +143,11 @@ public static class SignatureVerifier
 		foreach (var (key, value) in signedEntitlements)
 			check(Authorised(key, value, profileEntitlements),
 				$"signed entitlement {key} authorised by profile");
+		// iOS enforces the DER form, so its entitlements are authorised against the profile too.
+		if (blobs.TryGetValue(7, out var derBlob))
+			foreach (var (key, value) in DerEntitlements(derBlob))
+				check(Authorised(key, value, profileEntitlements),
+					$"signed DER entitlement {key} authorised by profile");
 
 		bool debug = signedEntitlements.GetValueOrDefault("get-task-allow") is true;
 		// Unsigned executable memory (execSeg bit 0x10) must be set exactly when get-task-allow is
@@ -267,10 +273,55 @@ public static class SignatureVerifier
 			bool self = candidate.RawData.AsSpan().SequenceEqual(leaf.RawData);
 			bool issuerMatches =
 				candidate.SubjectName.RawData.AsSpan().SequenceEqual(leaf.IssuerName.RawData);
-			// The leaf itself is skipped, so a self-signed leaf cannot count as its own issuer.
-			if (!self && issuerMatches && IssuedBy(leaf, candidate)) return true;
+			// The leaf itself is skipped, so a self-signed leaf cannot count as its own issuer, and the
+			// issuer must lead to a root this machine trusts (Apple's), not just carry the right name.
+			if (!self && issuerMatches && IssuedBy(leaf, candidate) && Anchored(candidate, embedded)) return true;
 		}
 		return false;
+	}
+
+	private static bool Anchored(X509Certificate2 issuer, X509Certificate2Collection embedded)
+	{
+		using var chain = new X509Chain();
+		chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+		chain.ChainPolicy.ExtraStore.AddRange(embedded);
+		return chain.Build(issuer);
+	}
+
+	// DER entitlements: [APPLICATION 16] { version, dictionary } after the blob's 8-byte header, read
+	// into the same values the XML form gives.
+	private static IReadOnlyDictionary<string, object?> DerEntitlements(byte[] blob)
+	{
+		var outer = new AsnReader(blob.AsMemory(8), AsnEncodingRules.DER)
+			.ReadSequence(new Asn1Tag(TagClass.Application, 16));
+		outer.ReadInteger();
+		return DerValue(outer) as IReadOnlyDictionary<string, object?>
+			?? throw new FormatException("the DER entitlements are not a dictionary");
+	}
+
+	private static object? DerValue(AsnReader r)
+	{
+		var tag = r.PeekTag();
+		if (tag.HasSameClassAndValue(Asn1Tag.Boolean)) return r.ReadBoolean();
+		if (tag.HasSameClassAndValue(Asn1Tag.Integer)) return (long)r.ReadInteger();
+		if (tag.HasSameClassAndValue(new Asn1Tag(UniversalTagNumber.UTF8String)))
+			return r.ReadCharacterString(UniversalTagNumber.UTF8String);
+		if (tag.HasSameClassAndValue(Asn1Tag.PrimitiveOctetString)) return r.ReadOctetString();
+		if (tag.HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 16)))
+		{
+			var dict = new Dictionary<string, object?>(StringComparer.Ordinal);
+			var pairs = r.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 16));
+			while (pairs.HasData)
+			{
+				var pair = pairs.ReadSequence();
+				dict[pair.ReadCharacterString(UniversalTagNumber.UTF8String)] = DerValue(pair);
+			}
+			return dict;
+		}
+		var list = new List<object?>();
+		var items = r.ReadSequence();
+		while (items.HasData) list.Add(DerValue(items));
+		return list;
 	}
 
 	private static IReadOnlyList<byte[]>? CdHashes(SignedCms cms)
