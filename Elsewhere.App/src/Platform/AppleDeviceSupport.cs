@@ -103,8 +103,8 @@ public static class AppleDeviceSupport
                     .OrderByDescending(n => n, StringComparer.OrdinalIgnoreCase)
                     .FirstOrDefault();
                 if (packageName is null) continue;
-                string publisherHash = packageName[..packageName.IndexOf('_')];
-                string packageFamilyName = $"{publisherHash}_{packageName[(packageName.LastIndexOf("__", StringComparison.Ordinal) + 2)..]}";
+                string identityName = packageName[..packageName.IndexOf('_')];
+                string packageFamilyName = $"{identityName}_{packageName[(packageName.LastIndexOf("__", StringComparison.Ordinal) + 2)..]}";
                 // "shell:AppsFolder\Family!AppId" lets Explorer start a packaged app that has no
                 // plain executable path.
                 Process.Start(new ProcessStartInfo("explorer.exe",

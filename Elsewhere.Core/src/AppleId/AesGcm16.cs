@@ -94,10 +94,10 @@ internal static class AesGcm16
     private static byte[] Ctr(Aes aes, byte[] counter, ReadOnlySpan<byte> input)
     {
         var output = new byte[input.Length];
-        var counter0 = (byte[])counter.Clone();
+        var counterBlock = (byte[])counter.Clone();
         for (var offset = 0; offset < input.Length; offset += Block)
         {
-            var stream = aes.EncryptEcb(counter0, PaddingMode.None);
+            var stream = aes.EncryptEcb(counterBlock, PaddingMode.None);
             // The final block may be partial; only n keystream bytes are used, so no padding is
             // needed and the output length equals the input length.
             var n = Math.Min(Block, input.Length - offset);
@@ -105,7 +105,7 @@ internal static class AesGcm16
             {
                 output[offset + i] = (byte)(input[offset + i] ^ stream[i]);
             }
-            counter0 = Increment(counter0);
+            counterBlock = Increment(counterBlock);
         }
         return output;
     }

@@ -109,7 +109,7 @@ public sealed partial class GsaException : Exception
     /// <summary>
     /// <c>-80045</c>: Apple turned down the way this client signs in.
     /// </summary>
-    public bool IsTemporaryRefusal => Code == -80045;
+    public bool IsClientRefused => Code == -80045;
 
     /// <summary>
     /// <c>-80046</c>: sign-in succeeded, but Apple declined developer access.
@@ -123,22 +123,22 @@ public sealed partial class GsaException : Exception
 
     /// <summary>True for any failure that none of the known codes explains.</summary>
     public bool MightBeAnisetteIdentity =>
-        !IsBadCredentials && !IsLocked && !IsTemporaryRefusal && !IsDeveloperAccessDeclined;
+        !IsBadCredentials && !IsLocked && !IsClientRefused && !IsDeveloperAccessDeclined;
 
     /// <summary>
     /// The code suffix is built once and then appended to whichever message applies. The Round step
     /// is named in it only when one was attached through WithRound.
     /// </summary>
     public string UserFacingMessage =>
-        (Round.Length == 0 ? $" (Apple error {Code})" : $" (Apple error {Code} at the {Round} step)") is var code
-        && IsBadCredentials ? "That Apple ID or password wasn't accepted." + code
-        : IsLocked ? "Apple has locked this account. Unlock it at appleid.apple.com, then try again." + code
-        : IsTemporaryRefusal ? "Apple turned down the way this version of Elsewhere signs in — it isn't your Apple ID or password. Check for an update to Elsewhere, and if there isn't one, press Copy Details and send it to us." + code
-        : IsDeveloperAccessDeclined ? "You're signed in, but Apple declined to give Elsewhere developer access right now, and doesn't say why. Your Apple ID and password are fine. Please wait a few hours before trying again — trying again straight away can make Apple hold off for longer. If it still happens, press Copy Details and send it to us." + code
+        (Round.Length == 0 ? $" (Apple error {Code})" : $" (Apple error {Code} at the {Round} step)") is var codeSuffix
+        && IsBadCredentials ? "That Apple ID or password wasn't accepted." + codeSuffix
+        : IsLocked ? "Apple has locked this account. Unlock it at appleid.apple.com, then try again." + codeSuffix
+        : IsClientRefused ? "Apple turned down the way this version of Elsewhere signs in — it isn't your Apple ID or password. Check for an update to Elsewhere, and if there isn't one, press Copy Details and send it to us." + codeSuffix
+        : IsDeveloperAccessDeclined ? "You're signed in, but Apple declined to give Elsewhere developer access right now, and doesn't say why. Your Apple ID and password are fine. Please wait a few hours before trying again — trying again straight away can make Apple hold off for longer. If it still happens, press Copy Details and send it to us." + codeSuffix
         : AppleMessage.Length > 0
-            ? $"{AppleMessage}{code}"
+            ? $"{AppleMessage}{codeSuffix}"
             : "Apple wouldn't complete the sign-in from this PC, and didn't say why. Your Apple ID and password may be fine. " +
-              "Wait a few minutes and try again; if it keeps happening, press Copy Details and send it to us." + code;
+              "Wait a few minutes and try again; if it keeps happening, press Copy Details and send it to us." + codeSuffix;
 }
 
 /// <summary>Two-factor verification failed.</summary>

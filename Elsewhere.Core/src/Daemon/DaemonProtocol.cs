@@ -107,11 +107,11 @@ public static class DaemonWireFormat
             }
 
             // An "event" key wins over "ok", so a line carrying both is read as an event.
-            if (root.TryGetProperty("event", out var named))
+            if (root.TryGetProperty("event", out var eventElement))
             {
                 // GetString throws if event is a number, object or other non-string value, and
                 // that exception is not caught here.
-                return ParseEvent(line, named.GetString(), root);
+                return ParseEvent(line, eventElement.GetString(), root);
             }
 
             if (root.TryGetProperty("ok", out var okElement))

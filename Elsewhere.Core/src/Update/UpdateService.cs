@@ -135,7 +135,7 @@ public sealed partial class UpdateService
         await using var verify = File.OpenRead(path);
         // Size is compared before hashing so a wrong-length file is rejected without reading it
         // all.
-        if (verify.Length is var length && length != info.Size) return false;
+        if (verify.Length != info.Size) return false;
         var checksum = await SHA256.HashDataAsync(verify, ct).ConfigureAwait(false);
         // Case-insensitive because ToHexString gives uppercase and the feed may give either case.
         return string.Equals(Convert.ToHexString(checksum), info.Sha256, StringComparison.OrdinalIgnoreCase);
@@ -156,11 +156,11 @@ public sealed partial class UpdateService
             {
                 // The pattern ends in ".exe*" so partial or temporary downloads are matched too;
                 // the version is the text between the prefix and the first ".exe".
-                var version = Path.GetFileName(file)["Elsewhere-Setup-".Length..];
-                var cut = version.IndexOf(".exe", StringComparison.Ordinal);
+                var rest = Path.GetFileName(file)["Elsewhere-Setup-".Length..];
+                var cut = rest.IndexOf(".exe", StringComparison.Ordinal);
                 // Files whose name does not parse as a version, or that are newer than the running
                 // build, are skipped.
-                if (!(cut > 0 && Version.TryParse(version[..cut], out var of) && of <= Current)) continue;
+                if (!(cut > 0 && Version.TryParse(rest[..cut], out var version) && version <= Current)) continue;
 
                 try { File.Delete(file); }
                 // A copy still in use, or one we may no longer touch.

@@ -67,7 +67,7 @@ public sealed class SideloaderClient : ISideloader, IDisposable
     {
         var result = await CallAsync("sign", new() { ["app_dir"] = appDir, ["udid"] = udid, ["device_name"] = deviceName }, ct).ConfigureAwait(false);
         // A helper that signs in place may leave out the folder.
-        return new SideloaderSigned(String(result, "app_dir") ?? appDir, String(result, "team_id"));
+        return new SideloaderSigned(GetString(result, "app_dir") ?? appDir, GetString(result, "team_id"));
     }
 
     /// <summary>
@@ -90,7 +90,7 @@ public sealed class SideloaderClient : ISideloader, IDisposable
 
     /// <summary>The helper's own account of where it runs, for the environment line of the signing log.</summary>
     public async Task<string> EnvironmentAsync()
-        => String(await CallAsync("environment", [], CancellationToken.None).ConfigureAwait(false), "detail") ?? "signing helper";
+        => GetString(await CallAsync("environment", [], CancellationToken.None).ConfigureAwait(false), "detail") ?? "signing helper";
 
     private bool Running
     {
@@ -207,20 +207,20 @@ public sealed class SideloaderClient : ISideloader, IDisposable
             reply = await waiter.Task.ConfigureAwait(false);
 
         // Every reply carries the helper's signed-in Apple ID as it stands after the call.
-        _email = String(reply, "email")?.Trim().ToLowerInvariant();
+        _email = GetString(reply, "email")?.Trim().ToLowerInvariant();
         if (reply.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True)
             return reply.TryGetProperty("result", out var result) ? result : default;
 
         var error = reply.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.Object ? e : default;
-        throw new SideloaderException(String(error, "message") ?? "The signing helper reported an error.", String(error, "kind"));
+        throw new SideloaderException(GetString(error, "message") ?? "The signing helper reported an error.", GetString(error, "kind"));
     }
 
     private static SideloaderLogin ParseLogin(JsonElement result)
         => new(result.ValueKind == JsonValueKind.Object && result.TryGetProperty("signed_in", out var s) && s.ValueKind == JsonValueKind.True,
                result.ValueKind == JsonValueKind.Object && result.TryGetProperty("sms", out var sms) && sms.ValueKind == JsonValueKind.True,
-               String(result, "phone_ending"), String(result, "last_error"));
+               GetString(result, "phone_ending"), GetString(result, "last_error"));
 
-    private static string? String(JsonElement parent, string name)
+    private static string? GetString(JsonElement parent, string name)
         => parent.ValueKind == JsonValueKind.Object && parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString() : null;
 

@@ -163,20 +163,20 @@ public static class SignatureVerifier
 		// header is skipped before decoding.
 		var signed = new SignedCms(new ContentInfo(cd), detached: true);
 		signed.Decode(blobs[0x10000].AsSpan(8));
-		var cert = signed.Certificates.Cast<X509Certificate2>()
+		var trustedCerts = signed.Certificates.Cast<X509Certificate2>()
 			.Where(c => profile.Trusts(c.RawData)).ToArray();
-		check(cert.Length == 1, "CMS carries a signer cert that the profile lists in DeveloperCertificates");
-		if (cert.Length == 1)
+		check(trustedCerts.Length == 1, "CMS carries a signer cert that the profile lists in DeveloperCertificates");
+		if (trustedCerts.Length == 1)
 		{
-			check(cert[0].NotAfter.ToUniversalTime() > now.UtcDateTime, "signing cert not expired");
+			check(trustedCerts[0].NotAfter.ToUniversalTime() > now.UtcDateTime, "signing cert not expired");
 			if (requireAppleChain)
-				check(ChainsToEmbeddedIssuer(cert[0], signed.Certificates),
+				check(ChainsToEmbeddedIssuer(trustedCerts[0], signed.Certificates),
 					"leaf cert chains to the embedded WWDR intermediate");
 		}
 		bool sig;
 		// A valid signature alone does not pass: there must be exactly one signer, and it must be
 		// the same certificate the profile listed, compared byte for byte.
-		try { signed.CheckSignature(verifySignatureOnly: true); sig = signed.SignerInfos.Count == 1 && cert.Length == 1 && signed.SignerInfos[0].Certificate is { } c && c.RawData.AsSpan().SequenceEqual(cert[0].RawData); }
+		try { signed.CheckSignature(verifySignatureOnly: true); sig = signed.SignerInfos.Count == 1 && trustedCerts.Length == 1 && signed.SignerInfos[0].Certificate is { } c && c.RawData.AsSpan().SequenceEqual(trustedCerts[0].RawData); }
 		catch (CryptographicException) { sig = false; }
 		check(sig, "CMS signature by that certificate is valid over the CodeDirectory");
 
@@ -343,24 +343,24 @@ public static class SignatureVerifier
 	private static (int sigOffset, Dictionary<uint, byte[]> blobs) SuperBlob(byte[] exe)
 	{
 		uint ncmds = BinaryPrimitives.ReadUInt32LittleEndian(exe.AsSpan(16));
-		int at = 32; int? ds = null, de = null;
+		int at = 32; int? dataOffset = null, dataSize = null;
 		for (int i = 0; i < ncmds; i++)
 		{
 			uint cmd = BinaryPrimitives.ReadUInt32LittleEndian(exe.AsSpan(at));
 			uint size = BinaryPrimitives.ReadUInt32LittleEndian(exe.AsSpan(at + 4));
 			if (cmd == LcCodeSignature)
 			{
-				ds = (int)BinaryPrimitives.ReadUInt32LittleEndian(exe.AsSpan(at + 8));
-				de = (int)BinaryPrimitives.ReadUInt32LittleEndian(exe.AsSpan(at + 12));
+				dataOffset = (int)BinaryPrimitives.ReadUInt32LittleEndian(exe.AsSpan(at + 8));
+				dataSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(exe.AsSpan(at + 12));
 			}
 			// A zero-size command would keep the cursor in one place for the rest of the loop.
 			if (size == 0) throw new FormatException("a Mach-O load command has size 0");
 			at += (int)size;
 		}
-		if (ds == null || de == null) throw new FormatException("the executable has no code signature");
+		if (dataOffset == null || dataSize == null) throw new FormatException("the executable has no code signature");
 		// The second field of LC_CODE_SIGNATURE is a size, not an end offset, so it is passed as
 		// the span length.
-		var sig = exe.AsSpan(ds.Value, de.Value).ToArray();
+		var sig = exe.AsSpan(dataOffset.Value, dataSize.Value).ToArray();
 		uint count = U32(sig, 8);
 		var result = new Dictionary<uint, byte[]>();
 		for (int i = 0; i < count; i++)
@@ -373,7 +373,7 @@ public static class SignatureVerifier
 			// If a blob type appears twice, the later entry overwrites the earlier one.
 			result[type] = sig.AsSpan(offset, length).ToArray();
 		}
-		return (ds.Value, result);
+		return (dataOffset.Value, result);
 	}
 
 	private static uint U32(byte[] b, int at) => BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(at));

@@ -53,19 +53,19 @@ public sealed class SrpClient
     /// </summary>
     public SrpSession Session(string username, byte[] password, byte[] salt, byte[] serverPublicKey, byte[] privateKey, bool includeUsernameInX = true)
     {
-        var b = ToInt(serverPublicKey);
+        var bigB = ToInt(serverPublicKey);
         // B mod N of zero would force the shared secret to a value the server could predict, so
         // the exchange stops here.
-        if (b % _n == BigInteger.Zero)
+        if (bigB % _n == BigInteger.Zero)
             throw new SrpException("The server's public value was rejected (B mod N was zero).");
         // Checked after the zero test, so a B equal to N reports as rejected rather than as too
         // wide; a wider B would also fail Pad.
-        if (b >= _n)
+        if (bigB >= _n)
             throw new SrpException("The server's public value is wider than the group.");
 
         var a = ToInt(privateKey);
         var bigA = PublicKey(privateKey);
-        var bPadded = Pad(b);
+        var bPadded = Pad(bigB);
 
         // k hashes N unpadded next to g padded to the group width; both must match the server byte
         // for byte.
@@ -80,7 +80,7 @@ public sealed class SrpClient
 
         // The inner difference is reduced twice with +N so a negative B − k·g^x becomes
         // non-negative before ModPow; the exponent a + u·x is left unreduced.
-        var s = BigInteger.ModPow(((b - k * BigInteger.ModPow(_g, x, _n)) % _n + _n) % _n, a + u * x, _n);
+        var s = BigInteger.ModPow(((bigB - k * BigInteger.ModPow(_g, x, _n)) % _n + _n) % _n, a + u * x, _n);
 
         // S is padded to the group width before hashing, so a leading zero byte in S still counts.
         var premasterSecret = Pad(s);
