@@ -175,19 +175,19 @@ class GsaService:
         return {"Status": status(), "s": salt, "i": ITERATIONS, "sp": variant, "c": c, "B": pad(big_b)}
 
     def complete(self, r, cpd):
-        x = self.st.exchanges.pop(r.get("c"), None)
-        if x is None or x["u"] != r.get("u"):
+        exchange = self.st.exchanges.pop(r.get("c"), None)
+        if exchange is None or exchange["u"] != r.get("u"):
             return {"Status": status(-20101, "Sign-in session not found.")}
-        a, big_b = x["A"], x["B"]
+        a, big_b = exchange["A"], exchange["B"]
         if a % N == 0:
             return {"Status": status(*BAD_PASSWORD)}
         u = num(H(pad(a), pad(big_b)))
-        key = H(pad(pow(a * pow(x["v"], u, N), x["b"], N)))
+        key = H(pad(pow(a * pow(exchange["v"], u, N), exchange["b"], N)))
         xor = bytes(p ^ q for p, q in zip(H(pad(N)), H(pad(G))))
-        m1 = H(xor, H(x["u"].encode()), x["salt"], pad(a), pad(big_b), key)
+        m1 = H(xor, H(exchange["u"].encode()), exchange["salt"], pad(a), pad(big_b), key)
         if not hmac.compare_digest(m1, r.get("M1", b"")):
             return {"Status": status(*BAD_PASSWORD)}
-        account = self.st.account(x["u"])
+        account = self.st.account(exchange["u"])
         apple_id, device = account["appleId"].lower(), cpd["X-Mme-Device-Id"]
         machine = [apple_id, device]
         method = account.get("twoFactor", "none")
@@ -203,10 +203,10 @@ class GsaService:
         self.st.logins[idms] = login
         spd = plistlib.dumps({"adsid": login["adsid"], "GsIdmsToken": idms, "sk": login["sk"], "c": login["c"],
                               "acname": account["appleId"]})
-        st = status()
+        sign_in_status = status()
         if not login["verified"]:
-            st.update(hsc=409, au="trustedDeviceSecondaryAuth" if method == "device" else "secondaryAuth")
-        return {"Status": st, "M2": H(pad(a), m1, key), "spd": session_cbc(key, spd, True)}
+            sign_in_status.update(hsc=409, au="trustedDeviceSecondaryAuth" if method == "device" else "secondaryAuth")
+        return {"Status": sign_in_status, "M2": H(pad(a), m1, key), "spd": session_cbc(key, spd, True)}
 
     def app_tokens(self, r):
         login = self.st.logins.get(r.get("t"))

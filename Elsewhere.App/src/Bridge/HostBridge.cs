@@ -415,11 +415,11 @@ public sealed class HostBridge
     private static void OpenExternal(string url)
     {
         // This sentinel and "services.msc" are the only non-URL values accepted.
-        if (url == "open-apple-devices")
+        if (url == Platform.AppleDeviceSupport.OpenAppleAppAction)
         {
             // Falls back to the Store listing when Apple Devices can't be opened.
             if (!Platform.AppleDeviceSupport.OpenAppleApp())
-                OpenExternal("https://apps.microsoft.com/detail/9np83lwlpz9k");
+                OpenExternal(Platform.AppleDeviceSupport.StoreListing);
             return;
         }
         if (url == "services.msc")

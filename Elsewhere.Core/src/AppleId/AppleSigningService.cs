@@ -339,10 +339,10 @@ public sealed partial class AppleSigningService
         var sameAccount = existing is not null && string.Equals(existing.AppleId, appleId, StringComparison.OrdinalIgnoreCase);
         // A failure on an account that is already set up must not take its record and saved password
         // with it.
-        var had = sameAccount && Established(existing);
+        var alreadySetUp = sameAccount && Established(existing);
         // For an account being set up for the first time, the password and record are removed, and
         // the Apple ID is kept pending so the screen still shows which ID failed.
-        if (!had)
+        if (!alreadySetUp)
         {
             _passwords.Delete(appleId);
             if (sameAccount) _d.Accounts.Clear();
@@ -355,10 +355,10 @@ public sealed partial class AppleSigningService
             _twoFactor = null;
             _numbers = [];
             _smsPhoneId = null;
-            _pendingAppleId = had ? null : appleId;
+            _pendingAppleId = alreadySetUp ? null : appleId;
             _helperCodeMethod = null;
         }
-        Fail(had ? AppleAccountPhase.SignedIn : AppleAccountPhase.SignedOut, error);
+        Fail(alreadySetUp ? AppleAccountPhase.SignedIn : AppleAccountPhase.SignedOut, error);
     }
 
     /// <summary>
@@ -555,7 +555,7 @@ public sealed partial class AppleSigningService
                 }
 
                 var progress = new Progress<ProvisionStep>(step => Set(AppleAccountPhase.Working, StepMessage(step)));
-                var provisioner = new Provisioner(Portal(), _keys, _d.Clock, "com.elsewhere.ios.beta", _d.SigningLog);
+                var provisioner = new Provisioner(Portal(), _keys, _d.Clock, Provisioner.BundleId, _d.SigningLog);
                 var result = await provisioner.ProvisionAsync(
                     new ProvisionRequest(account.AppleId, udid, deviceName, _d.MachineName, account.TeamId),
                     mayCreateCertificate: trigger == RenewalTrigger.Manual,
@@ -824,7 +824,7 @@ public sealed partial class AppleSigningService
 
             // The bundle ID is read from the signed app because the helper may change it; the
             // installer must use that value.
-            var bundleId = Elsewhere.Core.Install.Plist.ReadDictionary(File.ReadAllBytes(Path.Combine(app, "Info.plist")))
+            var bundleId = Plist.ReadDictionary(File.ReadAllBytes(Path.Combine(app, "Info.plist")))
                                .GetValueOrDefault("CFBundleIdentifier") as string
                            ?? throw new SideloaderException("the signed app has no bundle identifier");
             DateTimeOffset? expires = null;

@@ -176,7 +176,7 @@ public sealed class PhoneInstaller
             ? knownBundleId
             : PhoneStatusParser.InstalledBundleId(
                 listing.StdOut,
-                "com.elsewhere.ios.beta");
+                PhoneStatusParser.BundleId);
 
         // The device answered, so the app is known to be missing; other fields stay as in Unknown.
         if (bundleId is null)
@@ -225,12 +225,10 @@ public sealed class PhoneInstaller
                 ct,
                 "afc", sourceFlag, bundleId, "list", "/Documents").ConfigureAwait(false);
 
-            var said = result.StdOut + result.StdErr;
-
             // A real listing quotes entry names; output without quotes is not
             // taken as a listing.
             if (result.Succeeded
-                && !PhoneStatusParser.IsNoDevice(said)
+                && !PhoneStatusParser.IsNoDevice(result.StdOut + result.StdErr)
                 && result.StdOut.Contains('"'))
             {
                 return (true, result.StdOut);
@@ -310,7 +308,7 @@ public sealed class PhoneInstaller
             }
 
             // Paranoia, but cheap: never hand an unrecognised file to the app.
-            RequireKind(rpFile, PairingFileKind.RpPairing, "pairing.mobiledevicepairing", InstallStep.Verifying);
+            RequireKind(rpFile, PairingFileKind.RpPairing, PhoneStatusParser.PairingFileName, InstallStep.Verifying);
 
             Report(progress, InstallStep.Injecting, "Handing Elsewhere its pairing…");
 
@@ -547,7 +545,7 @@ public sealed class PhoneInstaller
         }
 
         // The record is checked for the expected format before it can reach the iPhone.
-        RequireKind(lockdownFile, PairingFileKind.LockdownRecord, "lockdown.plist", InstallStep.InjectingLockdown);
+        RequireKind(lockdownFile, PairingFileKind.LockdownRecord, PhoneStatusParser.LockdownFileName, InstallStep.InjectingLockdown);
         await UploadAsync(udid, bundleId, lockdownFile, RemoteLockdownPath, InstallStep.InjectingLockdown, ct).ConfigureAwait(false);
     }
 

@@ -533,7 +533,7 @@ public sealed class SetupModel : IAsyncDisposable
             InstalledApp? app = null;
             try
             {
-                app = await _daemon.AppInfoAsync(knownBundle ?? "com.elsewhere.ios.beta", _lifetime.Token)
+                app = await _daemon.AppInfoAsync(knownBundle ?? PhoneStatusParser.BundleId, _lifetime.Token)
                     .ConfigureAwait(false);
             }
             catch (DeviceException e)
@@ -875,7 +875,7 @@ public sealed class SetupModel : IAsyncDisposable
             // Renewal triggers at two days left or fewer. Add returns false for an iPhone already
             // handled this session, so each udid renews automatically at most once. Because Add
             // runs inside the lock, two callers cannot both pass.
-            if (DaysUntilExpiry is not { } days || days > 2 || !_renewedThisSession.Add(device.Udid))
+            if (DaysUntilExpiry is not { } days || days > RenewalPolicy.DueAtDaysLeft || !_renewedThisSession.Add(device.Udid))
             {
                 return;
             }
