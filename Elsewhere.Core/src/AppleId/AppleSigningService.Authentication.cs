@@ -11,7 +11,7 @@ public sealed partial class AppleSigningService
     /// </summary>
     private async Task<GsaOutcome> AuthenticateTryingEachSourceAsync(string appleId, string password, CancellationToken ct)
     {
-        var router = _d.Anisette as AnisetteRouter;
+        var router = _dependencies.Anisette as AnisetteRouter;
         for (var tried = 1; ; tried++)
         {
             try

@@ -15,7 +15,7 @@ public sealed partial class AppleSigningService
     /// </summary>
     private const string DeviceHint = "Check your iPhone or another trusted device for a six-digit code.";
 
-    private readonly AppleSigningDependencies _d;
+    private readonly AppleSigningDependencies _dependencies;
     private readonly AppleIdPasswordStore _passwords;
     private readonly SigningKeyStore _keys;
 
@@ -63,26 +63,26 @@ public sealed partial class AppleSigningService
 
     public AppleSigningService(AppleSigningDependencies dependencies)
     {
-        _d = dependencies;
-        _passwords = new AppleIdPasswordStore(_d.Secrets);
-        _keys = new SigningKeyStore(_d.Secrets, Path.Combine(_d.SigningDir, "certs"));
-        (_d.Budget ?? GsaRequestBudget.Shared).Waiting += OnBudgetWaiting;
+        _dependencies = dependencies;
+        _passwords = new AppleIdPasswordStore(_dependencies.Secrets);
+        _keys = new SigningKeyStore(_dependencies.Secrets, Path.Combine(_dependencies.SigningDir, "certs"));
+        (_dependencies.Budget ?? GsaRequestBudget.Shared).Waiting += OnBudgetWaiting;
 
-        var account = _d.Accounts.Load();
+        var account = _dependencies.Accounts.Load();
         // The starting phase comes from the saved record alone; a record with no team on the
         // direct route counts as signed out, because signing there needs a chosen team.
         _phase = Established(account) ? AppleAccountPhase.SignedIn : AppleAccountPhase.SignedOut;
     }
 
     public bool SigningAvailable
-        => _d.BundledIpa is { } ipa && File.Exists(ipa) && (_d.Sideloader?.Available ?? _d.Resigner.SignerAvailable);
+        => _dependencies.BundledIpa is { } ipa && File.Exists(ipa) && (_dependencies.Sideloader?.Available ?? _dependencies.Resigner.SignerAvailable);
 
     public AppleAccountSnapshot Snapshot
     {
         get
         {
             // Loaded outside the lock so a slow store read never holds _sync.
-            var record = _d.Accounts.Load();
+            var record = _dependencies.Accounts.Load();
             lock (_sync)
             {
                 // While a sign-in or confirmation is still open, the Apple ID being confirmed is
@@ -137,11 +137,11 @@ public sealed partial class AppleSigningService
             _passwords.Save(appleId, password);
             await LogEnvironmentOnceAsync().ConfigureAwait(false);
             Trace("sign-in: starting for " + SigningDiagnostics.Masked(appleId) +
-                  (_d.Sideloader == null
-                      ? (_d.Anisette is AnisetteRouter routed ? " (anisette: " + routed.Source.ToString().ToLowerInvariant() + ")" : string.Empty)
+                  (_dependencies.Sideloader == null
+                      ? (_dependencies.Anisette is AnisetteRouter routed ? " (anisette: " + routed.Source.ToString().ToLowerInvariant() + ")" : string.Empty)
                       : " (signing helper)"));
 
-            if (_d.Sideloader is { } helper)
+            if (_dependencies.Sideloader is { } helper)
             {
                 await HelperSignInAsync(helper, appleId, password, ct).ConfigureAwait(false);
                 // The helper route signs in or opens the code prompt without throwing, so the
@@ -183,7 +183,7 @@ public sealed partial class AppleSigningService
     {
         // The helper holds the session Apple handed it and submits the code itself, so for this path the
         // code is the whole of the sign-in.
-        if (_d.Sideloader is { } helper)
+        if (_dependencies.Sideloader is { } helper)
         {
             await HelperSubmitCodeAsync(helper, code, ct).ConfigureAwait(false);
             return;
@@ -199,7 +199,7 @@ public sealed partial class AppleSigningService
             context = _twoFactor;
             // The pending Apple ID wins; the saved record covers a code prompt opened during a
             // renewal of an account that is already set up.
-            appleId = _pendingAppleId ?? _d.Accounts.Load()?.AppleId;
+            appleId = _pendingAppleId ?? _dependencies.Accounts.Load()?.AppleId;
         }
         if (context is null || appleId is null)
         {
@@ -301,13 +301,13 @@ public sealed partial class AppleSigningService
     }
 
     // The X-Apple-App-Info for the remaining challenges, so every round comes from the one client.
-    private DeveloperPortalClient Portal() => new(_d.Http, _d.Anisette, _session ?? throw new InvalidOperationException("Not signed in to Apple."), _d.PortalOptions);
+    private DeveloperPortalClient Portal() => new(_dependencies.Http, _dependencies.Anisette, _session ?? throw new InvalidOperationException("Not signed in to Apple."), _dependencies.PortalOptions);
 
     private async Task FinishSignInAsync(string appleId, CancellationToken ct)
     {
         // The saved record is reused only for the same Apple ID, ignoring case, so its chosen team
         // and phone records carry over. A different ID starts a new record.
-        var account = _d.Accounts.Load() is { } existing && string.Equals(existing.AppleId, appleId, StringComparison.OrdinalIgnoreCase)
+        var account = _dependencies.Accounts.Load() is { } existing && string.Equals(existing.AppleId, appleId, StringComparison.OrdinalIgnoreCase)
             ? existing : new AppleAccountRecord(appleId);
 
         var teams = await Portal().TeamsAsync(ct).ConfigureAwait(false);
@@ -317,13 +317,13 @@ public sealed partial class AppleSigningService
             // pick one, and the record is then saved with no team so Established stays false until
             // a choice is made.
             var team = Provisioner.SelectTeam(teams, account.TeamId);
-            _d.Accounts.Save(account with { TeamId = team.Id, TeamName = team.Name, TeamIsFree = team.IsFree });
+            _dependencies.Accounts.Save(account with { TeamId = team.Id, TeamName = team.Name, TeamIsFree = team.IsFree });
             lock (_sync) _pendingAppleId = null;
             Set(AppleAccountPhase.SignedIn);
         }
         catch (ProvisionException ex) when (ex.Failure == ProvisionFailure.ChooseTeam)
         {
-            _d.Accounts.Save(account with { TeamId = null, TeamName = null, TeamIsFree = null });
+            _dependencies.Accounts.Save(account with { TeamId = null, TeamName = null, TeamIsFree = null });
             lock (_sync)
             {
                 _teamChoices = ex.Teams;
@@ -335,7 +335,7 @@ public sealed partial class AppleSigningService
 
     private void AbandonSignIn(string appleId, string error, (SecretStatus Status, string Password)? previous = null)
     {
-        var existing = _d.Accounts.Load();
+        var existing = _dependencies.Accounts.Load();
         var sameAccount = existing is not null && string.Equals(existing.AppleId, appleId, StringComparison.OrdinalIgnoreCase);
         // A failure on an account that is already set up must not take its record and saved password
         // with it.
@@ -345,7 +345,7 @@ public sealed partial class AppleSigningService
         if (!alreadySetUp)
         {
             _passwords.Delete(appleId);
-            if (sameAccount) _d.Accounts.Clear();
+            if (sameAccount) _dependencies.Accounts.Clear();
         }
         else if (previous is { Status: SecretStatus.Found } kept)
             _passwords.Save(appleId, kept.Password);
@@ -366,7 +366,7 @@ public sealed partial class AppleSigningService
     /// team itself, so a record is enough there.
     /// </summary>
     private bool Established(AppleAccountRecord? account)
-        => account is not null && (account.TeamId != null || _d.Sideloader != null);
+        => account is not null && (account.TeamId != null || _dependencies.Sideloader != null);
 
     // ---- Two-factor -------------------------------------------------------------------------
 
@@ -447,7 +447,7 @@ public sealed partial class AppleSigningService
     {
         // The helper remembers how the last code was sent, so no context or number is needed on
         // that route, and the busy gate is not taken.
-        if (_d.Sideloader is { } helper)
+        if (_dependencies.Sideloader is { } helper)
         {
             try { await helper.ResendCodeAsync(ct).ConfigureAwait(false); Trace("sign-in: asked Apple for a new code"); }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -495,13 +495,13 @@ public sealed partial class AppleSigningService
         // Only teams that were offered in this round can be chosen; any other ID, or a missing
         // record, is treated as a lost sign-in.
         lock (_sync) team = _teamChoices.FirstOrDefault(t => t.Id == teamId);
-        var account = _d.Accounts.Load();
+        var account = _dependencies.Accounts.Load();
         if (team is null || account is null) { Fail(AppleAccountPhase.SignedOut, "Sign in again."); return; }
 
         await _busy.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            _d.Accounts.Save(account with { TeamId = team.Id, TeamName = team.Name, TeamIsFree = team.IsFree });
+            _dependencies.Accounts.Save(account with { TeamId = team.Id, TeamName = team.Name, TeamIsFree = team.IsFree });
             lock (_sync) _teamChoices = [];
             Set(AppleAccountPhase.SignedIn);
         }
@@ -521,11 +521,11 @@ public sealed partial class AppleSigningService
             return new RenewalOutcome(false, "Elsewhere is already busy with your Apple ID.", null, false, false);
         try
         {
-            var account = _d.Accounts.Load();
+            var account = _dependencies.Accounts.Load();
             if (!Established(account))
                 return new RenewalOutcome(false, "Sign in with your Apple ID first.", null, NeedsAttention: true, PasswordNeeded: false);
 
-            var started = _d.Clock();
+            var started = _dependencies.Clock();
             // A phone not seen before gets a fresh record, so failures are still recorded against
             // it.
             var phone = account!.Phone(udid) ?? new PhoneSigningRecord(deviceName);
@@ -534,7 +534,7 @@ public sealed partial class AppleSigningService
 
             // With a signing helper, the helper signs; the installer is told one thing: install these
             // signed bytes.
-            if (_d.Sideloader is { } helper)
+            if (_dependencies.Sideloader is { } helper)
                 return await HelperRenewAsync(helper, account, udid, deviceName, trigger, phone, started, ct).ConfigureAwait(false);
 
             try
@@ -555,37 +555,37 @@ public sealed partial class AppleSigningService
                 }
 
                 var progress = new Progress<ProvisionStep>(step => Set(AppleAccountPhase.Working, StepMessage(step)));
-                var provisioner = new Provisioner(Portal(), _keys, _d.Clock, Provisioner.BundleId, _d.SigningLog);
+                var provisioner = new Provisioner(Portal(), _keys, _dependencies.Clock, Provisioner.BundleId, _dependencies.SigningLog);
                 var result = await provisioner.ProvisionAsync(
-                    new ProvisionRequest(account.AppleId, udid, deviceName, _d.MachineName, account.TeamId),
+                    new ProvisionRequest(account.AppleId, udid, deviceName, _dependencies.MachineName, account.TeamId),
                     mayCreateCertificate: trigger == RenewalTrigger.Manual,
                     progress, ct).ConfigureAwait(false);
 
-                var profilesDir = Path.Combine(_d.SigningDir, "profiles");
+                var profilesDir = Path.Combine(_dependencies.SigningDir, "profiles");
                 Directory.CreateDirectory(profilesDir);
                 // Stored per device as <udid>.mobileprovision, replacing the previous profile for
                 // that phone.
                 await File.WriteAllBytesAsync(Path.Combine(profilesDir, udid + ".mobileprovision"), result.ProfileBytes, ct).ConfigureAwait(false);
 
                 // Sign once and install that.
-                var stage = Path.Combine(_d.SigningDir, "stage", Guid.NewGuid().ToString("N"));
+                var stage = Path.Combine(_dependencies.SigningDir, "stage", Guid.NewGuid().ToString("N"));
                 try
                 {
                     Set(AppleAccountPhase.Working, "Signing Elsewhere for your iPhone…");
-                    var ipa = await _d.Resigner.ResignAsync(_d.BundledIpa!, stage, result.ProfileBytes, result.Identity, udid, _d.Clock(), _d.RequireAppleChain, ct, result.BundleId).ConfigureAwait(false);
-                    _d.SigningLog?.Invoke("re-signed as " + result.BundleId);
+                    var ipa = await _dependencies.Resigner.ResignAsync(_dependencies.BundledIpa!, stage, result.ProfileBytes, result.Identity, udid, _dependencies.Clock(), _dependencies.RequireAppleChain, ct, result.BundleId).ConfigureAwait(false);
+                    _dependencies.SigningLog?.Invoke("re-signed as " + result.BundleId);
                     Set(AppleAccountPhase.Working, "Installing on your iPhone…");
-                    await _d.InstallSignedApp(udid, ipa, result.BundleId, ct).ConfigureAwait(false);
+                    await _dependencies.InstallSignedApp(udid, ipa, result.BundleId, ct).ConfigureAwait(false);
                 }
                 finally
                 {
                     DeleteQuietly(stage);
                 }
 
-                var now = _d.Clock();
+                var now = _dependencies.Clock();
                 // Reloaded because the record may have changed while the install ran; a null load
                 // falls back to the copy read at the start.
-                account = _d.Accounts.Load() ?? account;
+                account = _dependencies.Accounts.Load() ?? account;
                 Record(account, udid, new PhoneSigningRecord(deviceName, result.Profile.Expires, LastRenewedAt: now, LastAttemptAt: now), needsAttention: false);
                 return new RenewalOutcome(true, "Signed and installed.", result.Profile.Expires, NeedsAttention: false, PasswordNeeded: false);
             }
@@ -594,8 +594,8 @@ public sealed partial class AppleSigningService
                 // Apple refusals, wrong credentials and a password the person must re-enter need
                 // attention; network and other errors are left for a later retry.
                 var needs = ex is ProvisionException or GsaException { IsBadCredentials: true } or SignInRequiredException { CustomerMustAct: true };
-                _d.SigningLog?.Invoke("signing failed: " + UserMessage(ex));
-                account = _d.Accounts.Load() ?? account;
+                _dependencies.SigningLog?.Invoke("signing failed: " + UserMessage(ex));
+                account = _dependencies.Accounts.Load() ?? account;
                 return Record(account, udid, phone with { LastAttemptAt = started, LastError = Report("Elsewhere Mobile renewal failed", ex) }, needsAttention: needs);
             }
         }
@@ -614,7 +614,7 @@ public sealed partial class AppleSigningService
         // more than 5 minutes away, so for a run starting at 12:00 an expiry of 12:04 forces a new
         // sign-in.
         if (_session is { AppToken: { } } live
-            && (live.AppTokenExpiry is not { } expiry || expiry > _d.Clock().AddMinutes(5)))
+            && (live.AppTokenExpiry is not { } expiry || expiry > _dependencies.Clock().AddMinutes(5)))
             return live;
 
         var (status, password) = _passwords.Read(appleId);
@@ -638,7 +638,7 @@ public sealed partial class AppleSigningService
 
     private RenewalOutcome Record(AppleAccountRecord account, string udid, PhoneSigningRecord phone, bool needsAttention, bool keepPhase = false)
     {
-        _d.Accounts.Save(account.WithPhone(udid, phone));
+        _dependencies.Accounts.Save(account.WithPhone(udid, phone));
         // keepPhase leaves the phase alone and only publishes, for runs that have just opened a
         // prompt. Otherwise the phase goes back to SignedIn, with the error shown when the run
         // failed.
@@ -670,10 +670,10 @@ public sealed partial class AppleSigningService
 
     private void HelperSignedIn(string appleId)
     {
-        var account = _d.Accounts.Load();
+        var account = _dependencies.Accounts.Load();
         // Only the Apple ID is recorded; the helper chooses the team, so no team lookup happens on
         // this route.
-        _d.Accounts.Save(account is not null && string.Equals(account.AppleId, appleId, StringComparison.OrdinalIgnoreCase)
+        _dependencies.Accounts.Save(account is not null && string.Equals(account.AppleId, appleId, StringComparison.OrdinalIgnoreCase)
             ? account : new AppleAccountRecord(appleId));
         lock (_sync)
         {
@@ -776,7 +776,7 @@ public sealed partial class AppleSigningService
         string deviceName, RenewalTrigger trigger, PhoneSigningRecord phone, DateTimeOffset started, CancellationToken ct)
     {
         // Named before the try so finally can delete it whether or not it was ever created.
-        var stage = Path.Combine(_d.SigningDir, "stage", Guid.NewGuid().ToString("N"));
+        var stage = Path.Combine(_dependencies.SigningDir, "stage", Guid.NewGuid().ToString("N"));
         try
         {
             await LogEnvironmentOnceAsync().ConfigureAwait(false);
@@ -790,7 +790,7 @@ public sealed partial class AppleSigningService
             var ipa = Path.Combine(stage, "ElsewhereMobile-signed.ipa");
             var unpacked = Path.Combine(stage, "unpacked");
             // Signing works on a copy; the bundled app is never changed.
-            File.Copy(_d.BundledIpa!, ipa);
+            File.Copy(_dependencies.BundledIpa!, ipa);
             ZipFile.ExtractToDirectory(ipa, unpacked);
 
             var app = AppResigner.FindApp(unpacked);
@@ -837,10 +837,10 @@ public sealed partial class AppleSigningService
             SelfCheck(ipa, udid);
 
             Set(AppleAccountPhase.Working, "Installing on your iPhone…");
-            await _d.InstallSignedApp(udid, ipa, bundleId, ct).ConfigureAwait(false);
+            await _dependencies.InstallSignedApp(udid, ipa, bundleId, ct).ConfigureAwait(false);
 
-            var now = _d.Clock();
-            account = _d.Accounts.Load() ?? account;
+            var now = _dependencies.Clock();
+            account = _dependencies.Accounts.Load() ?? account;
             var team = signed.TeamId;
             // The helper reports only a team ID, so that ID is stored as the name too. It is
             // written only when the team changed.
@@ -855,7 +855,7 @@ public sealed partial class AppleSigningService
             // route, which excludes network errors.
             var needs = ex is SideloaderException or SignInRequiredException { CustomerMustAct: true };
             Trace("signing FAILED — " + DescribeForLog(ex));
-            account = _d.Accounts.Load() ?? account;
+            account = _dependencies.Accounts.Load() ?? account;
             return Record(account, udid, phone with { LastAttemptAt = started, LastError = Report("Elsewhere Mobile signing failed", ex) }, needsAttention: needs);
         }
         finally
@@ -922,7 +922,7 @@ public sealed partial class AppleSigningService
     {
         try
         {
-            var report = SignatureVerifier.Verify(ipa, udid, _d.Clock(), _d.RequireAppleChain);
+            var report = SignatureVerifier.Verify(ipa, udid, _dependencies.Clock(), _dependencies.RequireAppleChain);
             Trace(report.Passed
                 ? $"self-check: all {report.Checks.Count} checks pass"
                 : "self-check (not blocking): " + string.Join("; ", report.Failures.Select(f => f.What)));
@@ -945,7 +945,7 @@ public sealed partial class AppleSigningService
 
     public void SignOut()
     {
-        var appleId = _d.Accounts.Load()?.AppleId;
+        var appleId = _dependencies.Accounts.Load()?.AppleId;
         // Covers a sign-out during a first sign-in, when no record exists yet.
         lock (_sync) appleId ??= _pendingAppleId;
         if (appleId is not null)
@@ -953,10 +953,10 @@ public sealed partial class AppleSigningService
             _passwords.Delete(appleId);
             _keys.DeleteAll(appleId);
         }
-        DeleteQuietly(Path.Combine(_d.SigningDir, "profiles"));
-        _d.Sideloader?.Reset(erase: true);
-        _d.Accounts.Clear();
-        (_d.Anisette as AnisetteRouter)?.Reset();
+        DeleteQuietly(Path.Combine(_dependencies.SigningDir, "profiles"));
+        _dependencies.Sideloader?.Reset(erase: true);
+        _dependencies.Accounts.Clear();
+        (_dependencies.Anisette as AnisetteRouter)?.Reset();
 
         _session = null;
         lock (_sync)
@@ -995,9 +995,9 @@ public sealed partial class AppleSigningService
         if (phase is AppleAccountPhase.TwoFactor or AppleAccountPhase.ChoosingTeam) SignOut();
     }
 
-    private GsaClient Gsa() => new(_d.Http, _d.Anisette, _d.Budget, signingLog: _d.SigningLog);
+    private GsaClient Gsa() => new(_dependencies.Http, _dependencies.Anisette, _dependencies.Budget, signingLog: _dependencies.SigningLog);
 
-    private void Trace(string line) => _d.SigningLog?.Invoke(line);
+    private void Trace(string line) => _dependencies.SigningLog?.Invoke(line);
 
     // Once per process, one line summarising where this run is happening, with the helper's account
     // of its environment when a reader for it is wired.
@@ -1005,7 +1005,7 @@ public sealed partial class AppleSigningService
     {
         if (Interlocked.Exchange(ref _environmentLogged, 1) != 0) return;
         var remote = string.Empty;
-        if (_d.EnvironmentDetail is { } read)
+        if (_dependencies.EnvironmentDetail is { } read)
         {
             // A failing reader only adds its exception type to the line; it never stops the
             // sign-in.
@@ -1049,7 +1049,7 @@ public sealed partial class AppleSigningService
     {
         // Logged with the full exception, while only the readable message goes back to the screen.
         var user = UserMessage(ex);
-        _d.Log?.Invoke(what + ": " + user, ex);
+        _dependencies.Log?.Invoke(what + ": " + user, ex);
         return user;
     }
 
